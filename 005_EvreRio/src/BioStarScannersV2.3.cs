@@ -1,10 +1,8 @@
-using BS2SdkLib;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
-using v4_10;
 
 namespace EvreRio
 {

@@ -79,6 +79,7 @@ namespace EvreRio
 
             if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                 return ErrorMessage((int)result, "Can't connect to deviceGRRRRR");
+            m_DeviceHandle[index] = HANDLE_CONNECTED;
             return "";
         }
         public string Device_Count_Users(uint deviceID)

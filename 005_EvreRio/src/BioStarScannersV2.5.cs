@@ -441,7 +441,7 @@ namespace EvreRio
             }
             return "";
         }        
-        private string ErrorMessage(Int64 result, string details) {
+        private static string ErrorMessage(Int64 result, string details) {
 
             return (result == 0 ? "" : "ERROR [" + Convert.ToString(result) + "]: ")  + details;
         }

@@ -227,7 +227,7 @@ namespace EvreRio
             return Marshal.PtrToStringAnsi(API.BS2_Version());
         }
 
-        public string logMe(UInt32 dev_id, string msg)
+        public static string logMe(UInt32 dev_id, string msg)
         {
             return "";
         }

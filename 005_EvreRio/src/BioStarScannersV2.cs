@@ -290,10 +290,10 @@ namespace EvreRio {
                 if (vIndex == HANDLE_INVALID) { return ErrorMessage((int)deviceID, "logDeviceContent Device_GetIndex: Can't connect to [" + deviceID.ToString() + "]"); }
 
                 if (when == "before") {
-                    logMeHeras((uint)deviceID, "");
+                    logMeZendenia((uint)deviceID, "");
                 }
                 string rezd = logDevice_GetAll_AccessGroups(vIndex) + " " + logDevice_GetAll_AccessLevels(vIndex) + " " + logDevice_GetAll_TimeSchedules(vIndex);
-                logMeHeras((uint)deviceID, rezd);
+                logMeZendenia((uint)deviceID, rezd);
                 rez = rezd;
 
             } catch (Exception ex) { return ErrorMessage((int)deviceID, "logDeviceContent Exception:" + ex.Message); }
@@ -450,7 +450,7 @@ namespace EvreRio {
             return toScreen;
         }
 
-        public byte[] createCard(string cardID, string cardCustom) {
+        public static byte[] createCard(string cardID, string cardCustom) {
             //Logical order of cards is: FC + CustomID + CardNo
             string fetch = cardCustom != "0" ? cardCustom : "";
             for (int i = cardID.Length; i > 0; i -= 2) {
