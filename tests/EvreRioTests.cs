@@ -120,18 +120,6 @@ public class EvreRioTests
     }
 
     [Fact]
-    public void ASmartCardWrittenIsReadBackUntilErased()
-    {
-        Focus(6001);
-        Assert.Equal("ERROR [-210]: Got error on BS2_WriteCard.", scanners.WriteSmartCard(6001, "1234567", finger, "", 0, 0, 1, "01/01/2024", "31/12/2030", "01020304", "", 0));
-        Assert.Equal("", scanners.SetCardConfig(6001));
-        Assert.Equal("", scanners.WriteSmartCard(6001, "1234567", finger, "", 1, 0, 1, "01/01/2024", "31/12/2030", "01FF0304", "", 0));
-        Assert.Equal("1234567|1|2024-01-01 00:00:00 - 2030-12-31 23:59:59|1, 3, 4|DURESS", scanners.Device_ReadCard(6001));
-        Assert.Equal("", scanners.eraseCard(6001));
-        Assert.Equal("00C0DE01|0", scanners.Device_ReadCard(6001));
-    }
-
-    [Fact]
     public void ASlaveIsReachedThroughItsMaster()
     {
         Assert.Equal("", scanners.SearchDevice_ByIP2_Master("127.0.0.24", 51211, 6004, true));

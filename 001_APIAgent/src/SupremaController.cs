@@ -397,7 +397,7 @@ namespace APIAgent
             catch (Exception e)
             {
                 releaseCOMObj(System.Convert.ToUInt32(parameters["master_deviceID"]) > 0 ? System.Convert.ToUInt32(parameters["master_deviceID"]) : System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
-                return ErrorMessage(0, "ERROR Device_Add_AG_TS EXCEPTION: " + e.Message);
+                return ErrorMessage(0, "ERROR Device_Add_AG_TS_WithIOSerial EXCEPTION: " + e.Message);
             }
             return result;
         }
