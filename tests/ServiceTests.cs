@@ -11,14 +11,47 @@ public class ServiceTests
     private static readonly string build = Path.GetFullPath(Path.Combine(
         Path.GetDirectoryName(new Uri(typeof(ServiceTests).Assembly.CodeBase).LocalPath), "..", "..", "build"));
 
-    private static Process StartService(string exe, string lockFile)
+    private static readonly System.Collections.Concurrent.ConcurrentQueue<string> output = new System.Collections.Concurrent.ConcurrentQueue<string>();
+
+    // Starts a program of build/ under Mono, as README says, its output lines collected.
+    private static Process Start(string program, string arguments)
     {
-        var info = new ProcessStartInfo("mono", "\"" + Path.Combine(build, "mono-service.exe") + "\" -l:" + lockFile + " \"" + Path.Combine(build, exe) + "\"")
+        var info = new ProcessStartInfo("mono", "\"" + Path.Combine(build, program) + "\" " + arguments)
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
         };
-        return Process.Start(info);
+        info.EnvironmentVariables["MONO_PATH"] = build;
+        Process p = Process.Start(info);
+        p.OutputDataReceived += (sender, line) => { if (line.Data != null) output.Enqueue(line.Data); };
+        p.BeginOutputReadLine();
+        return p;
+    }
+
+    private static Process StartService(string exe, string options = "")
+    {
+        return Start("mono-service.exe", "-l:" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lock") + " " + options + " \"" + Path.Combine(build, exe) + "\"");
+    }
+
+    private static bool Printed(string text, int seconds)
+    {
+        for (int i = 0; i < seconds * 4; i++, Thread.Sleep(250))
+            if (output.Any(line => line.Contains(text)))
+                return true;
+        return false;
+    }
+
+    private static string Agent()
+    {
+        try
+        {
+            using (var client = new System.Net.WebClient())
+                return client.UploadString("http://localhost:8787/getSDKVersion", "moduletype=SUPREMA_SDK2");
+        }
+        catch (System.Net.WebException)
+        {
+            return null;
+        }
     }
 
     private static void Stop(Process service)
@@ -47,7 +80,7 @@ public class ServiceTests
     [Fact]
     public void BiominiAgentServiceKeepsBiominiAgentRunning()
     {
-        Process service = StartService("BiominiAgentService.exe", Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lock"));
+        Process service = StartService("BiominiAgentService.exe");
         try
         {
             int[] first = WaitFor(ids => ids.Length > 0, "BiominiAgent", 10);
@@ -65,5 +98,50 @@ public class ServiceTests
             Stop(service);
         }
         Assert.Empty(Running("BiominiAgent"));
+    }
+
+    [Fact]
+    public void APIAgentServiceKeepsAPIAgentRunning()
+    {
+        Process service = StartService("APIAgentService.exe");
+        try
+        {
+            for (int i = 0; i < 40 && Agent() == null; i++)
+                Thread.Sleep(250);
+            Assert.Equal("BioStar 2 SDK stand-in 1.0.0.0", Agent());
+
+            Process.Start("pkill", "-f APIAgent\\.exe").WaitForExit();
+            Thread.Sleep(500);
+            Assert.Null(Agent());
+            for (int i = 0; i < 48 && Agent() == null; i++)
+                Thread.Sleep(250);
+            Assert.NotNull(Agent());
+        }
+        finally
+        {
+            Stop(service);
+            Process.Start("pkill", "-f APIAgent\\.exe").WaitForExit();
+        }
+    }
+
+    [Fact]
+    public void APIAgentServiceRecordsTheDriverVersionAndBringsUpTheDevices()
+    {
+        Process database = Start("SqlServer.exe", "1433");
+        Process service = null;
+        try
+        {
+            Assert.True(Printed("SQL Server stand-in listening on 127.0.0.1:1433", 10));
+            service = StartService("APIAgentService.exe", "-n:APIAgentService");
+            Assert.True(Printed("UPDATE [Sys_Status] Set [driver_version] = '1.0.0", 20));
+            Assert.True(Printed("COM Object SDK1 is created.", 10));
+            Assert.True(Printed("COM Object SDK2 is created.", 10));
+        }
+        finally
+        {
+            if (service != null)
+                Stop(service);
+            database.Kill();
+        }
     }
 }

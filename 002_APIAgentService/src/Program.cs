@@ -18,7 +18,7 @@ namespace APIAgentService
 
         static void Main(string[] args)
         {
-            ServiceBase.Run(new Program());
+            ServiceBase.Run(new ServiceBase[] { new Program(), new APIAgentService() });
         }
 
         public Program()

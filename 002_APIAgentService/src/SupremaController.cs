@@ -459,6 +459,17 @@ namespace APIAgentService
 			SearchDevice_ByIP3(parameters);
 			
 			try {
+				if (parameters["moduletype"] == "SUPREMA_SDK2")
+				result = esiis(parameters["moduletype"]).Device_Add_AG_TS(
+				  Convert.ToInt32(parameters["ts_id"]),
+				  Convert.ToInt32(parameters["g_id"]),
+				  Convert.ToUInt32(parameters["deviceID"]),
+				  parameters["groupName"],
+				  parameters["tsName"],
+				  parameters["tsDetails"],
+				  Convert.ToUInt32(parameters["relayActive"]), parameters["exit_button"], parameters["exit_button_switch"], Convert.ToUInt32(parameters["auto_lock_timeout"]), ""
+				);
+				else
 				result = esiis(parameters["moduletype"]).Device_Add_AG_TS(
 				  Convert.ToInt32(parameters["ts_id"]),
 				  Convert.ToInt32(parameters["g_id"]),
@@ -636,11 +647,14 @@ namespace APIAgentService
 			SearchDevice_ByIP3(parameters);
 
 			try {
+				if (parameters["moduletype"] == "SUPREMA_SDK2")
 				result = esiis(parameters["moduletype"]).Device_OpenDoor(
 				  Convert.ToUInt32(parameters["DID"]),
 				  Convert.ToUInt32(parameters["doorIndex"]),
 				  Convert.ToBoolean(parameters["onoff"])
 				);
+				else
+				result = esiis(parameters["moduletype"]).Device_OpenDoor(Convert.ToUInt32(parameters["DID"]), Convert.ToInt32(parameters["doorIndex"]), Convert.ToBoolean(parameters["onoff"]));
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
