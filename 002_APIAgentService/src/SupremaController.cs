@@ -460,15 +460,7 @@ namespace APIAgentService
 			
 			try {
 				if (parameters["moduletype"] == "SUPREMA_SDK2")
-				result = esiis(parameters["moduletype"]).Device_Add_AG_TS(
-				  Convert.ToInt32(parameters["ts_id"]),
-				  Convert.ToInt32(parameters["g_id"]),
-				  Convert.ToUInt32(parameters["deviceID"]),
-				  parameters["groupName"],
-				  parameters["tsName"],
-				  parameters["tsDetails"],
-				  Convert.ToUInt32(parameters["relayActive"]), parameters["exit_button"], parameters["exit_button_switch"], Convert.ToUInt32(parameters["auto_lock_timeout"]), ""
-				);
+				result = esiis(parameters["moduletype"]).Device_Add_AG_TS(Convert.ToInt32(parameters["ts_id"]), Convert.ToInt32(parameters["g_id"]), Convert.ToUInt32(parameters["deviceID"]), parameters["groupName"], parameters["tsName"], parameters["tsDetails"], Convert.ToUInt32(parameters["relayActive"]), parameters["exit_button"], parameters["exit_button_switch"], Convert.ToUInt32(parameters["auto_lock_timeout"]), "");
 				else
 				result = esiis(parameters["moduletype"]).Device_Add_AG_TS(
 				  Convert.ToInt32(parameters["ts_id"]),
