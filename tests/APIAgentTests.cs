@@ -246,8 +246,8 @@ public class APIAgentTests
         string t = Focus("SUPREMA_SDK2");
         Assert.Equal("", Call("SetCardConfig", t));
         Assert.Equal("", Call("WriteSmartCard", t + "&userID=1234567&stemplateData1=" + finger + "&stemplateData2=&duress1=0&duress2=0&fingerprints=1" +
-            "&sd=01/01/2024&ed=31/12/2030&accessGroup=01020304&pinCodeStr=&useFaceTemplate=0"));
-        Assert.Equal("1234567|1|2024-01-01 00:00:00 - 2030-12-31 23:59:59|1, 2, 3, 4|NONE", Call("Device_ReadCard", t));
+            "&sd=01/01/2024&ed=31/12/2030&accessGroup=0A0BFFFF&pinCodeStr=&useFaceTemplate=0"));
+        Assert.Equal("1234567|1|2024-01-01 00:00:00 - 2030-12-31 23:59:59|10, 11|NONE", Call("Device_ReadCard", t));
         Assert.Equal("", Call("eraseCard", t));
         Assert.Equal("00C0DE01|0", Call("Device_ReadCard", t));
     }

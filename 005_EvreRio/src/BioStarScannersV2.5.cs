@@ -238,7 +238,7 @@ namespace EvreRio
                     for (int i = 0; i < 4; i++){
 				        string accessFrom16 = accessGroup[2*i].ToString() + accessGroup[2*i+1].ToString();
 					    if (accessFrom16 != "FF"){
-                            smartCard.accessOnData.accessGroupID[ind] = (UInt16)Int32.Parse(accessFrom16);
+                            smartCard.accessOnData.accessGroupID[ind] = (UInt16)Int32.Parse(accessFrom16, System.Globalization.NumberStyles.HexNumber);
 						    ind++;
 					    }
                     }
@@ -363,7 +363,7 @@ namespace EvreRio
                     for (int i = 0; i < 4; i++){
 				        string accessFrom16 = accessGroup[2*i].ToString() + accessGroup[2*i+1].ToString();
 					    if (accessFrom16 != "FF"){
-                            smartCard.accessOnData.accessGroupID[ind] = (UInt16)Int32.Parse(accessFrom16);
+                            smartCard.accessOnData.accessGroupID[ind] = (UInt16)Int32.Parse(accessFrom16, System.Globalization.NumberStyles.HexNumber);
 						    ind++;
 					    }
                     }
