@@ -211,6 +211,7 @@ public class APIAgentTests
         string t = Focus(module);
         Call("SearchDevice_InLAN", t);
         Assert.Equal(ipInfo, Call("Device_GetIPInfo", t + "&n=0"));
+        Assert.Equal(19, Call("Device_ReadTime", t).Length);   // still reached afterwards
     }
 
     [Fact]
@@ -278,6 +279,14 @@ public class APIAgentTests
         Assert.Equal("ERROR: unknown method 'releaseCOMObj'", Call("releaseCOMObj", "moduletype=SUPREMA"));
         Assert.Equal("Device_ReadTime::ERROR [-1]: Device_GetIndex: Can't connect to [7777]", Call("Device_ReadTime", "moduletype=SUPREMA_SDK2&DID=7777"));
         Assert.Equal("ERROR Device_ReadCard EXCEPTION: Cannot perform runtime binding on a null reference", Call("Device_ReadCard", "DID=5002"));
+        Assert.Equal("ERROR AllDevices_AddTemplate EXCEPTION: Cannot perform runtime binding on a null reference", Call("AllDevices_AddTemplate", "deviceslist=5002|5003"));
+
+        // The cleanup after a failed call throws nothing of its own: no SDK object, no numeric id.
+        var controller = new APIAgent.SupremaController(new System.Collections.Specialized.NameValueCollection());
+        Assert.Equal("ERROR Device_ReadCard EXCEPTION: Cannot perform runtime binding on a null reference",
+            controller.Device_ReadCard(new System.Collections.Specialized.NameValueCollection { { "DID", "5002" } }));
+        Assert.Equal("ERROR Device_ReadCard EXCEPTION: Input string was not in a correct format.",
+            controller.Device_ReadCard(new System.Collections.Specialized.NameValueCollection { { "DID", "x" } }));
     }
 
     [Fact]

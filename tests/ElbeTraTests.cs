@@ -43,6 +43,11 @@ public class ElbeTraTests
         // Collected entries are found again by their own ids: adding them again keeps their index.
         Assert.Equal("1", scanners.Device_Add_AG_TS(7, 3, 5001, "Staff", "Office hours", "2^09:00-10:00"));
         Assert.StartsWith("2|1^^7#Office hours^^Tue (9:0-10:0)~~^~~", scanners.Collect_All_TS(5001));
+
+        // The special schedules need none on the device: the group takes 253 (no access) or 254 (always).
+        Assert.Equal("3", scanners.Device_Add_AG_TS(9, 5, 5001, "Nobody No Access", "No Timeschedule", ""));
+        Assert.Equal("4", scanners.Device_Add_AG_TS(10, 6, 5001, "All Full Access", "Access 24/7", ""));
+        Assert.EndsWith("~~^~~253^^5_9#Nobody No Access^^5001-253~~^~~254^^6_10#All Full Access^^5001-254", scanners.Collect_All_AG(5001));
     }
 
     [Theory]
@@ -135,6 +140,20 @@ public class ElbeTraTests
     public void ATerminalAnsweringAnotherIdIsRefused()
     {
         Assert.Equal("Different device ID: 9999<>5003", scanners.SearchDevice_ByIP2("127.0.0.13", 1470, 9999, true));
+        Assert.Equal("DeviceGetUserIds::ERROR [-1]: Device_GetIndex: Can't connect to [7777]", scanners.DeviceGetUserIds(7777));
+    }
+
+    [Fact]
+    public void NeitherLibraryIsMadeSafeForUntrustedScripts()
+    {
+        foreach (dynamic control in new object[] { scanners, new EvreRio.BioStarScannersV2() })
+        {
+            Guid iid = typeof(IObjectSafety).GUID;
+            int supported, enabled;
+            control.GetInterfaceSafetyOptions(ref iid, out supported, out enabled);
+            Assert.Equal(0, enabled);
+            Assert.NotEqual(0, (int)control.SetInterfaceSafetyOptions(ref iid, 1, 1));
+        }
     }
 
     [Fact]

@@ -75,6 +75,18 @@ public class EvreRioTests
     }
 
     [Fact]
+    public void AUserAddedAgainGetsAFingerAfterAnExtraCardOnly()
+    {
+        Focus(6001);
+        Assert.Equal("", scanners.AllDevices_AddTemplate_ExtraCards("6001", "", "", 30, "User 30", "", 0, 0, 0, 0, 0,
+            "01/01/2024", "31/12/2030", 0, 0, 0, "", 1, "0", "0", "E30"));
+        Assert.Equal("", Enrol(6001, 30, 0, "", "0"));
+        Assert.StartsWith("BS_SDK_SUCCESS;1;", scanners.Upload(6001));
+        Assert.Equal("1*****1", scanners.Device_Count_Elements(6001));
+        Assert.Equal("<br>" + BioStarScannersV2.ByteArrayToString(BioStarScannersV2.createCard("E30", "0")) + " => 30<br>", scanners.getCards(6001));
+    }
+
+    [Fact]
     public void ACardHeldByAnotherUserRefusesTheUpload()
     {
         Focus(6001);
@@ -113,10 +125,13 @@ public class EvreRioTests
             return Convert.ToBase64String(Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray());
         };
         Assert.Contains("\"metainfo\":\"" + metainfo + "\"", face);
-        Assert.Equal("", scanners.AllDevices_AddFaceTemplate(deviceID.ToString(), 1, 1, metainfo, field("imageData"), field("faceTemplate"),
-            "", "", "", "", "", "", "", "", "", "", "", "", 50, "Eve", "", 0, 0, "01/01/2024", "31/12/2030", 0, "", 0, "0", "0"));
-        Assert.StartsWith("BS_SDK_SUCCESS;1;", scanners.Upload(deviceID));
-        Assert.Equal("1*****1", scanners.Device_Count_Elements(deviceID));
+        Func<uint, string, string> addFace = (userID, image) => scanners.AllDevices_AddFaceTemplate(deviceID.ToString(), 1, 1, metainfo, image, field("faceTemplate"),
+            "", "", "", "", "", "", "", "", "", "", "", "", userID, "Eve", "", 0, 0, "01/01/2024", "31/12/2030", 0, "", 0, "0", "0");
+        Assert.Equal("", addFace(50, field("imageData")));
+        Assert.Equal("", addFace(60, field("imageData").Substring(0, 400)));   // an image shorter than the largest
+        Assert.Equal("", Enrol(deviceID, 50, 0, "", "0"));   // the same user again, with no face: the face stays
+        Assert.StartsWith("BS_SDK_SUCCESS;2;", scanners.Upload(deviceID));
+        Assert.Equal("2*****2", scanners.Device_Count_Elements(deviceID));
     }
 
     [Fact]

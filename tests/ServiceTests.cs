@@ -57,7 +57,10 @@ public class ServiceTests
     private static void Stop(Process service)
     {
         Process.Start("kill", "-TERM " + service.Id).WaitForExit();
-        Assert.True(service.WaitForExit(60000), "the service did not stop");
+        bool stopped = service.WaitForExit(60000);
+        if (!stopped)
+            service.Kill();
+        Assert.True(stopped, "the service did not stop");
     }
 
     private static int[] Running(string name)
@@ -92,6 +95,7 @@ public class ServiceTests
             int[] revived = WaitFor(ids => ids.Length == 1 && ids[0] != first[0], "BiominiAgent", 12);
             Assert.Single(revived);
             Assert.NotEqual(first[0], revived[0]);
+            Process.GetProcessById(revived[0]).Kill();   // gone on its own just before the service stops
         }
         finally
         {
@@ -116,6 +120,7 @@ public class ServiceTests
             for (int i = 0; i < 48 && Agent() == null; i++)
                 Thread.Sleep(250);
             Assert.NotNull(Agent());
+            Thread.Sleep(11000);   // under Mono the copy started last has exited by now
         }
         finally
         {

@@ -47,7 +47,9 @@ namespace APIAgent
                 return "ERROR: unknown method '" + method + "'";
             try
             {
-                controller.Initialise_BSSDK(parameters);
+                string error = controller.Initialise_BSSDK(parameters);
+                if (error != "")
+                    return error;
                 return (string)call.Invoke(controller, new object[] { parameters });
             }
             catch (TargetInvocationException e)

@@ -54,6 +54,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
+                esiisArray[parameters["moduletype"] == "SUPREMA" ? 1 : 2] = null;   // initialised again at the next call
                 return ErrorMessage(0, "ERROR Initialise_BSSDK EXCEPTION:" + e.Message);
             }
 
@@ -68,7 +69,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR SearchDevice_ByIP2 EXCEPTION:" + e.Message);
             }
             return result;
@@ -82,7 +83,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR SearchDevice_ByIP3 EXCEPTION: " + e.Message);
             }
             return result;
@@ -96,7 +97,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["master_deviceID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["master_deviceID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR SearchDevice_ByIP2_Slave EXCEPTION:" + e.Message);
             }
             return result;
@@ -110,7 +111,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR SearchDevice_ByIP2_Master EXCEPTION:" + e.Message);
             }
             return result;
@@ -124,7 +125,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR searchSlave EXCEPTION:" + e.Message);
             }
             return result;
@@ -152,7 +153,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["master_deviceID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["master_deviceID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR slaveIsConnected EXCEPTION:" + e.Message);
             }
             return result;
@@ -166,7 +167,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_ReadFinger EXCEPTION: " + e.Message);
             }
             return result;
@@ -180,7 +181,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR DeviceGetUserIds EXCEPTION: " + e.Message);
             }
             return result;
@@ -194,7 +195,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_ReadCard EXCEPTION: " + e.Message);
             }
             return result;
@@ -208,7 +209,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_ReadFace EXCEPTION: " + e.Message);
             }
             return result;
@@ -222,7 +223,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Collect_All_AG EXCEPTION: " + e.Message);
             }
             return result;
@@ -236,7 +237,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Collect_All_TS EXCEPTION: " + e.Message);
             }
             return result;
@@ -250,7 +251,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_Count_Elements EXCEPTION: " + e.Message);
             }
             return result;
@@ -264,7 +265,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR User_Clear EXCEPTION: " + e.Message);
             }
             return result;
@@ -278,7 +279,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Users_Clear EXCEPTION: " + e.Message);
             }
             return result;
@@ -292,7 +293,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_ClearAll_Logs EXCEPTION: " + e.Message);
             }
             return result;
@@ -307,7 +308,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR AllDevices_AddTemplate EXCEPTION: " + e.Message);
             }
             return result;
@@ -322,7 +323,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR AllDevices_AddTemplate_ExtraCards EXCEPTION: " + e.Message);
             }
             return result;
@@ -337,7 +338,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR AllDevices_AddFaceTemplate EXCEPTION: " + e.Message);
             }
             return result;
@@ -352,7 +353,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Upload EXCEPTION: " + e.Message);
             }
             return result;
@@ -374,7 +375,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["master_deviceID"]) > 0 ? System.Convert.ToUInt32(parameters["master_deviceID"]) : System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(System.Convert.ToUInt32(parameters["master_deviceID"]) > 0 ? parameters["master_deviceID"] : parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_Add_AG_TS EXCEPTION: " + e.Message);
             }
             return result;
@@ -396,7 +397,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["master_deviceID"]) > 0 ? System.Convert.ToUInt32(parameters["master_deviceID"]) : System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(System.Convert.ToUInt32(parameters["master_deviceID"]) > 0 ? parameters["master_deviceID"] : parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_Add_AG_TS_WithIOSerial EXCEPTION: " + e.Message);
             }
             return result;
@@ -410,7 +411,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_Clear EXCEPTION: " + e.Message);
             }
             return result;
@@ -424,7 +425,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["master_deviceID"]) > 0 ? System.Convert.ToUInt32(parameters["master_deviceID"]) : System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(System.Convert.ToUInt32(parameters["master_deviceID"]) > 0 ? parameters["master_deviceID"] : parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_ReadTime EXCEPTION: " + e.Message);
             }
             return result;
@@ -438,7 +439,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_GetAll_AccessGroups EXCEPTION: " + e.Message);
             }
             return result;
@@ -452,7 +453,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_GetAll_TimeSchedules EXCEPTION: " + e.Message);
             }
             return result;
@@ -466,7 +467,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_GetIndex EXCEPTION: " + e.Message);
             }
             return result;
@@ -481,7 +482,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_ReadLogs EXCEPTION: " + e.Message);
             }
             return result;
@@ -495,7 +496,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_CountLogs EXCEPTION: " + e.Message);
             }
             return result;
@@ -509,7 +510,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_GetIPInfo EXCEPTION: " + e.Message);
             }
             return result;
@@ -555,7 +556,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_OpenDoor EXCEPTION: " + e.Message);
             }
             return result;
@@ -569,7 +570,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR GetAuthConfigOperators EXCEPTION: " + e.Message);
             }
             return result;
@@ -583,7 +584,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR ApbClear EXCEPTION: " + e.Message);
             }
             return result;
@@ -597,7 +598,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR ApbSetApbTimed EXCEPTION: " + e.Message);
             }
             return result;
@@ -612,7 +613,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR DeviceGetAllAccessGroup EXCEPTION: " + e.Message);
             }
             return result;
@@ -627,7 +628,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_WriteTime EXCEPTION: " + e.Message);
             }
             return result;
@@ -636,14 +637,16 @@ namespace APIAgent
         public string GetIpConfigExt(NameValueCollection parameters)
         {
             parameters["setFocus"] = "true";
-            SearchDevice_ByIP3(parameters);
+            result = SearchDevice_ByIP3(parameters);
+            if (result != "")
+                return result;
             try
             {
                 result = esiis(parameters["moduletype"]).GetIpConfigExt(System.Convert.ToUInt32(parameters["DID"]));
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR GetIpConfigExt EXCEPTION: " + e.Message);
             }
             return result;
@@ -657,7 +660,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR SetIpConfigExt EXCEPTION: " + e.Message);
             }
             return result;
@@ -671,7 +674,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR SetCardConfig EXCEPTION: " + e.Message);
             }
             return result;
@@ -685,7 +688,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR WriteSmartCard EXCEPTION: " + e.Message);
             }
             return result;
@@ -699,7 +702,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR eraseCard EXCEPTION: " + e.Message);
             }
             return result;
@@ -713,7 +716,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR getMatchingGroups EXCEPTION: " + e.Message);
             }
             return result;
@@ -727,7 +730,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR setMatchingGroups EXCEPTION: " + e.Message);
             }
             return result;
@@ -741,7 +744,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_IsConnected EXCEPTION: " + e.Message);
             }
             return result;
@@ -755,7 +758,7 @@ namespace APIAgent
             }
             catch (Exception e)
             {
-                releaseCOMObj(System.Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+                releaseCOMObj(parameters["DID"], parameters["moduletype"]);
                 return ErrorMessage(0, "ERROR Device_Disconnect EXCEPTION: " + e.Message);
             }
             return result;
@@ -797,6 +800,14 @@ namespace APIAgent
 
             esiis(moduletype).Device_Disconnect(DID);
 
+        }
+
+        // The cleanup of a failed call: only a device of an initialised module type, by a numeric id
+        public void releaseCOMObj(string DID, string moduletype)
+        {
+            uint deviceID;
+            if (UInt32.TryParse(DID, out deviceID) && esiis(moduletype) != null)
+                releaseCOMObj(deviceID, moduletype);
         }
 
         private string ErrorMessage(int result, string details)

@@ -19,12 +19,22 @@ namespace APIAgentService
             serviceInstaller.ServiceName = "LORRITOR APIAgent Service";
             this.Installers.Add(serviceProcessInstaller);
             this.Installers.Add(serviceInstaller);
+            // the second service of the process (APIAgentService): both are then installed to share it
+            ServiceInstaller devicesInstaller = new ServiceInstaller();
+            devicesInstaller.StartType = ServiceStartMode.Automatic;
+            devicesInstaller.ServiceName = "APIAgentService";
+            this.Installers.Add(devicesInstaller);
             this.AfterInstall += new InstallEventHandler(ServiceInstaller_AfterInstall);
         }
         private void ServiceInstaller_AfterInstall(object sender, InstallEventArgs e)
         {
             using (System.ServiceProcess.ServiceController sc = new
                 System.ServiceProcess.ServiceController("LORRITOR APIAgent Service"))
+            {
+                sc.Start();
+            }
+            using (System.ServiceProcess.ServiceController sc = new
+                System.ServiceProcess.ServiceController("APIAgentService"))
             {
                 sc.Start();
             }

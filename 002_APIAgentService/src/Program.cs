@@ -23,6 +23,7 @@ namespace APIAgentService
 
         public Program()
         {
+            this.ServiceName = "LORRITOR APIAgent Service";   // as installed: the process runs two services
         }
         protected override void OnStart(string[] args)
         {
@@ -35,9 +36,10 @@ namespace APIAgentService
         }
         protected override void OnStop()
         {
-            process.Kill();
             serviceStarted = false;
             workerThread.Join(new TimeSpan(0, 2, 0));
+            if (!process.HasExited)   // the agent may have exited on its own
+                process.Kill();
         }
         private void WorkerFunction()
         {

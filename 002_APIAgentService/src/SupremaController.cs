@@ -49,6 +49,7 @@ namespace APIAgentService
 				}
 			}
 			catch (Exception e) {
+				esiisArray[parameters["moduletype"] == "SUPREMA" ? 1 : 2] = null;   // initialised again at the next call
 				return ErrorMessage(0, "ERROR Initialise_BSSDK EXCEPTION:" + e.Message);
 			}
 
@@ -68,7 +69,7 @@ namespace APIAgentService
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR SearchDevice_ByIP2 EXCEPTION:" + e.Message);
 			}
 
@@ -89,7 +90,7 @@ namespace APIAgentService
 			}
 			catch (Exception e)
 			{
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR SearchDevice_ByIP3 EXCEPTION: " + e.Message);
 			}
 
@@ -108,7 +109,7 @@ namespace APIAgentService
 			  );
 				releaseCOMObj(Convert.ToUInt32(parameters["master_deviceID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["master_deviceID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["master_deviceID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR SearchDevice_ByIP2_Slave EXCEPTION:" + e.Message);
 			}
 			
@@ -128,7 +129,7 @@ namespace APIAgentService
 			}
 			catch (Exception e)
 			{
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR SearchDevice_ByIP2_Master EXCEPTION:" + e.Message);
 			}
 
@@ -147,7 +148,7 @@ namespace APIAgentService
 				);
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR searchSlave EXCEPTION:" + e.Message);
 			}
 				
@@ -175,7 +176,7 @@ namespace APIAgentService
 			  );
 			releaseCOMObj(Convert.ToUInt32(parameters["master_deviceID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["master_deviceID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["master_deviceID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR slaveIsConnected EXCEPTION:" + e.Message);
 			}
 			
@@ -192,7 +193,7 @@ namespace APIAgentService
 				);
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Device_ReadFinger EXCEPTION: " + e.Message);
 			}
 				
@@ -209,7 +210,7 @@ namespace APIAgentService
 			  );
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Device_ReadCard EXCEPTION: " + e.Message);
 			}
 		
@@ -227,7 +228,7 @@ namespace APIAgentService
 				);
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Device_ReadFace EXCEPTION: " + e.Message);
 			}
 			
@@ -247,7 +248,7 @@ namespace APIAgentService
 				);
 					releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 				} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Collect_All_AG EXCEPTION: " + e.Message);
 				}
 				
@@ -268,7 +269,7 @@ namespace APIAgentService
 				); 
 					releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 				} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Collect_All_TS EXCEPTION: " + e.Message);
 				}
 				
@@ -288,7 +289,7 @@ namespace APIAgentService
 				);
 					releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Device_Count_Elements EXCEPTION: " + e.Message);
 				}
 				
@@ -310,7 +311,7 @@ namespace APIAgentService
 
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR User_Clear EXCEPTION: " + e.Message);
 			}
 				
@@ -329,7 +330,7 @@ namespace APIAgentService
 				);
 					releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Device_ClearAll_Logs EXCEPTION: " + e.Message);
 				}
 
@@ -371,7 +372,7 @@ namespace APIAgentService
 				);
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR AllDevices_AddTemplate EXCEPTION: " + e.Message);
 			}
 				
@@ -421,7 +422,7 @@ namespace APIAgentService
 				);
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR AllDevices_AddFaceTemplate EXCEPTION: " + e.Message);
 			}
 				
@@ -443,7 +444,7 @@ namespace APIAgentService
 				);
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 				} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Upload EXCEPTION: " + e.Message);
 				}
 				
@@ -472,7 +473,7 @@ namespace APIAgentService
 				);
 				releaseCOMObj(Convert.ToUInt32(parameters["master_deviceID"])>0 ? Convert.ToUInt32(parameters["master_deviceID"]): Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["master_deviceID"]) > 0 ? Convert.ToUInt32(parameters["master_deviceID"]) : Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(Convert.ToUInt32(parameters["master_deviceID"]) > 0 ? parameters["master_deviceID"] : parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Device_Add_AG_TS EXCEPTION: " + e.Message);
 			}
 				
@@ -490,7 +491,7 @@ namespace APIAgentService
 				);
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Device_Clear EXCEPTION: " + e.Message);
 			
 			}
@@ -510,7 +511,7 @@ namespace APIAgentService
 				);
 				releaseCOMObj(Convert.ToUInt32(parameters["master_deviceID"]) > 0 ? Convert.ToUInt32(parameters["master_deviceID"]) : Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["master_deviceID"]) > 0 ?Convert.ToUInt32(parameters["master_deviceID"]) :Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(Convert.ToUInt32(parameters["master_deviceID"]) > 0 ? parameters["master_deviceID"] : parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Device_ReadTime EXCEPTION: " + e.Message);
 			}
 											 
@@ -534,7 +535,7 @@ namespace APIAgentService
 				Console.WriteLine("IDX: " + parameters["idx"]);
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Device_GetAll_AccessGroups EXCEPTION: " + e.Message);
 			}
 			
@@ -554,7 +555,7 @@ namespace APIAgentService
 				);
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Device_GetAll_TimeSchedules EXCEPTION: " + e.Message);
 			}
 			
@@ -575,7 +576,7 @@ namespace APIAgentService
 				).ToString();
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-			releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+			releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 			return ErrorMessage(0, "ERROR Device_GetIndex EXCEPTION: " + e.Message); 
 			}
 			
@@ -600,7 +601,7 @@ namespace APIAgentService
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			
 		} catch (Exception e) {
-			releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+			releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 			return ErrorMessage(0, "ERROR Device_ReadLogs EXCEPTION: " + e.Message);
 			}
 				
@@ -617,7 +618,7 @@ namespace APIAgentService
 				  Convert.ToUInt32(parameters["DID"])
 				);
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
-			} catch (Exception e) { releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]); return ErrorMessage(0, "ERROR Device_CountLogs EXCEPTION: " + e.Message); }
+			} catch (Exception e) { releaseCOMObj(parameters["DID"], parameters["moduletype"]); return ErrorMessage(0, "ERROR Device_CountLogs EXCEPTION: " + e.Message); }
 
 			return result;
 		}
@@ -649,7 +650,7 @@ namespace APIAgentService
 				result = esiis(parameters["moduletype"]).Device_OpenDoor(Convert.ToUInt32(parameters["DID"]), Convert.ToInt32(parameters["doorIndex"]), Convert.ToBoolean(parameters["onoff"]));
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Device_OpenDoor EXCEPTION: " + e.Message); 
 				}
 				
@@ -671,7 +672,7 @@ namespace APIAgentService
 				);
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR GetAuthConfigOperators EXCEPTION: " + e.Message); 
 				}
 			
@@ -707,7 +708,7 @@ namespace APIAgentService
 				);
 				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
 			} catch (Exception e) {
-				releaseCOMObj(Convert.ToUInt32(parameters["DID"]), parameters["moduletype"]);
+				releaseCOMObj(parameters["DID"], parameters["moduletype"]);
 				return ErrorMessage(0, "ERROR Device_GetIPInfo EXCEPTION: " + e.Message);
 			}
 			
@@ -717,6 +718,14 @@ namespace APIAgentService
 		public void releaseCOMObj(UInt32 DID, string moduletype)
 		{
 			esiis(moduletype).Device_Disconnect(DID);
+		}
+
+		// The cleanup of a failed call: only a device of an initialised module type, by a numeric id
+		public void releaseCOMObj(string DID, string moduletype)
+		{
+			uint deviceID;
+			if (UInt32.TryParse(DID, out deviceID) && esiis(moduletype) != null)
+				releaseCOMObj(deviceID, moduletype);
 		}
 
 		private string ErrorMessage(int result, string details) {

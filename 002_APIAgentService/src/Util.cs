@@ -24,8 +24,9 @@ namespace org.daldalio.util
         // Creates and initialises both SDK libraries
         public static void instanciateDevice()
         {
-            devices = new SupremaController(new NameValueCollection { { "moduletype", "SUPREMA" } });
-            devices.Initialise_BSSDK(new NameValueCollection { { "moduletype", "SUPREMA_SDK2" } });
+            devices = new SupremaController(new NameValueCollection());
+            System.Console.Write(devices.Initialise_BSSDK(new NameValueCollection { { "moduletype", "SUPREMA" } }));
+            System.Console.Write(devices.Initialise_BSSDK(new NameValueCollection { { "moduletype", "SUPREMA_SDK2" } }));
         }
     }
 }

@@ -42,9 +42,10 @@ namespace BiominiAgentService
         /// </summary>
         protected override void OnStop()
         {
-            process.Kill();
            serviceStarted = false;
             workerThread.Join(new TimeSpan(0, 2, 0));
+            if (!process.HasExited)   // the agent may have exited on its own
+                process.Kill();
         }
 
         private void WorkerFunction()

@@ -29,6 +29,7 @@ namespace ElbeTra
         private const int INTERFACESAFE_FOR_UNTRUSTED_CALLER = 0x00000001;
         private const int INTERFACESAFE_FOR_UNTRUSTED_DATA = 0x00000002;
         private const int S_OK = 0;
+        private const int E_FAIL = unchecked((int)0x80004005);
 
         public const Boolean m_DEBUGGING_MODE = true;
         public const Int32 HANDLE_INVALID = -1;
@@ -46,15 +47,14 @@ namespace ElbeTra
         {
             pdwSupportedOptions = INTERFACESAFE_FOR_UNTRUSTED_CALLER |
                 INTERFACESAFE_FOR_UNTRUSTED_DATA;
-            pdwEnabledOptions = INTERFACESAFE_FOR_UNTRUSTED_CALLER |
-                INTERFACESAFE_FOR_UNTRUSTED_DATA;
+            pdwEnabledOptions = 0;   // not safe for untrusted scripts: it opens doors, clears and updates devices
             return S_OK;
         } // GetInterfaceSafetyOptions
 
         public int SetInterfaceSafetyOptions(ref System.Guid riid,
             int dwOptionSetMask, int dwEnabledOptions)
         {
-            return S_OK;  // no need to set options becoz we are always safe!
+            return (dwOptionSetMask & dwEnabledOptions) == 0 ? S_OK : E_FAIL;  // never made safe for untrusted callers or data
         } // SetInterfaceSafetyOptions
         #endregion
 
@@ -204,11 +204,17 @@ namespace ElbeTra
 
             result = BS_GetDeviceID(handle, ref deviceID, ref deviceType);
             if (result != 0)
+            {
+                BS_CloseSocket(handle);
                 return ErrorMessage(result, "Can't get DEVICE ID for IP=" + ip);
+            }
             if (p_deviceID != 0)
                 if (deviceID != 0)
                     if (p_deviceID != deviceID)
+                    {
+                        BS_CloseSocket(handle);
                         return ErrorMessage(result, "Different device ID: " + p_deviceID + "<>" + deviceID);
+                    }
 
             if (deviceType == BS_DEVICE_BIOSTATION
                 || deviceType == BS_DEVICE_BIOSTATION_T2
@@ -216,7 +222,10 @@ namespace ElbeTra
             {
                 result = BS_GetBiostationID(handle, ref deviceID);
                 if (result != 0)
+                {
+                    BS_CloseSocket(handle);
                     return ErrorMessage(result, "Can't get BS/X-Station ID for IP=" + ip);
+                }
             }
 
             UInt32
@@ -596,7 +605,7 @@ namespace ElbeTra
                         user.startDateTime = (uint)((startTime.Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks) / 10000000L);
                         user.expireDateTime = (uint)((expiryTime.Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks) / 10000000L);
 
-                        user.authMode = 0;
+                        user.authMode = (UInt16)(authMode == 0 ? 0 : (authMode + 1020) - 1);
 
                         // Duress Card
                         user.bypassCard = cardType;
@@ -1044,7 +1053,7 @@ namespace ElbeTra
             Dictionary<uint, object[]> usersBufferByUsersByDevice = isDuress ? usersDuressBufferByDeviceId : usersBufferByDeviceId;
             Dictionary<uint, int[]> templatesUsersCountByDeviceToCheck = isDuress ? templatesUsersDuressCountByDeviceId : templatesUsersCountByDeviceId;
 
-            while (numOfUsersLeft > 0)
+            while (numOfUsersLeft > 0 && result == 0)
             {
                 //Is there still more to process or exactly 64 to process
                 int numOfUserPerCallF = ((numOfUsersLeft >= 64) ? 64 : numOfUsersLeft); //At most 64 users per call
@@ -1118,6 +1127,8 @@ namespace ElbeTra
             Int32 connected = -1;
 
             string result2 = Device_ConnectIfNecessary(deviceID, out connected);
+            if (result2 != "")
+                return "DeviceGetUserIds::" + result2;
 
             switch (m_DeviceType[connected])
             {
@@ -1313,7 +1324,7 @@ namespace ElbeTra
                 }
                 Marshal.FreeHGlobal(ptr);
             }
-            else if (m_DeviceType[i] == BS_DEVICE_BIOSTATION || m_DeviceType[i] == BS_DEVICE_XSTATION)
+            else if (m_DeviceType[i] == BS_DEVICE_BIOSTATION)
             {
                 BSUserHdrEx[] udata = new BSUserHdrEx[numusers];
                 IntPtr ptr = Marshal.AllocHGlobal(numusers * Marshal.SizeOf(typeof(BSUserHdrEx)));
@@ -1326,6 +1337,23 @@ namespace ElbeTra
                 for (int j = 0; j < numresults; j++)
                 {
                     udata[j] = (BSUserHdrEx)Marshal.PtrToStructure(new IntPtr(ptr.ToInt64() + (j * Marshal.SizeOf(typeof(BSUserHdrEx)))), typeof(BSUserHdrEx));
+                    result += (result == "" ? "" : "^") + udata[j].ID + "~" + udata[j].numOfFinger;
+                }
+                Marshal.FreeHGlobal(ptr);
+            }
+            else if (m_DeviceType[i] == BS_DEVICE_XSTATION)
+            {
+                XSUserHdr[] udata = new XSUserHdr[numusers];
+                IntPtr ptr = Marshal.AllocHGlobal(numusers * Marshal.SizeOf(typeof(XSUserHdr)));
+                retValue = BS_GetAllUserInfoXStation(m_DeviceHandle[i], ptr, ref numresults);
+                if (retValue != 0 && retValue != -306)
+                {
+                    Marshal.FreeHGlobal(ptr);
+                    return ErrorMessage(retValue, "Can't get user DB info for [" + m_DeviceID[i] + "]");
+                }
+                for (int j = 0; j < numresults; j++)
+                {
+                    udata[j] = (XSUserHdr)Marshal.PtrToStructure(new IntPtr(ptr.ToInt64() + (j * Marshal.SizeOf(typeof(XSUserHdr)))), typeof(XSUserHdr));
                     result += (result == "" ? "" : "^") + udata[j].ID + "~" + udata[j].numOfFinger;
                 }
                 Marshal.FreeHGlobal(ptr);
@@ -2185,6 +2213,9 @@ namespace ElbeTra
             {
             }
             m_DebugStr += "device type:" + deviceType + "\n";
+            result = BS_GetLogCount(m_DeviceHandle[connected], ref m_NumOfLog);   // the buffer holds the logs there are now
+            if (result != 0)
+                return ErrorMessage(result, "Cannot read log count");
             IntPtr allLogs_Buffer = IntPtr.Zero;
             ESIIS_ReadLog_Delegate deviceReadLogDelegate;
             ESIIS_GetLogInfo_Delegate deviceGetLogInfoDelegate;
@@ -2742,8 +2773,7 @@ namespace ElbeTra
                 // Check if the ts already exists in my queue
                 string tsResult = Device_Add_TS(deviceID, ts_id, tsName, tsDetails);
 
-                Int32.TryParse(tsResult, out tsIDX);
-                if (tsIDX == 0)
+                if (!Int32.TryParse(tsResult, out tsIDX))   // "0": the special no/all schedule (253/254 below)
                     return tsResult;
 
                 //////////////////////////////////////////////////////////
@@ -3272,7 +3302,10 @@ namespace ElbeTra
             Int32 result;
             result = BS_GetAllTimeScheduleEx(m_DeviceHandle[idx], ref numTS, timeScheduleBuffer);
             if (result != 0)
+            {
+                Marshal.FreeHGlobal(timeScheduleBuffer);
                 return ErrorMessage(result, "Cannot read TimeSchedules");
+            }
 
             String allTS = "";
             if (numTS > 0)
@@ -3330,7 +3363,10 @@ namespace ElbeTra
             Int32 result;
             result = BS_GetAllAccessGroupEx(m_DeviceHandle[idx], ref numAG, accessgroupBuffer);
             if (result != 0)
+            {
+                Marshal.FreeHGlobal(accessgroupBuffer);
                 return ErrorMessage(result, "Cannot read AccessGRoups");
+            }
 
             String allAG = "";
             if (numAG > 0)
@@ -3462,10 +3498,12 @@ namespace ElbeTra
             result = BS_ScanFaceTemplate(m_DeviceHandle[connected], ptrHeader, stillcutData, templateData);
             if (result != 0)
             {
+                Marshal.FreeHGlobal(ptrHeader);
                 Device_Disconnect(deviceID);
                 return ErrorMessage(result, "Cannot read the face: "+result);
             }
             byte[] header = StructureToByteArray(ptrHeader);
+            Marshal.FreeHGlobal(ptrHeader);
 
             return "{" +
                 "\"faceTemplate\":\"" + ByteArrayToString(templateData) + "\"," +

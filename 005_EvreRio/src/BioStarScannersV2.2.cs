@@ -345,7 +345,7 @@ namespace EvreRio
                 }
                 
 
-                if (cardSupported && newUser && (cardID != "0" || cardQR != ""))
+                if (cardSupported && newUser && (cardID != "0" || extraCards != "" || cardQR != ""))
                 {
                     try
                     {
@@ -388,6 +388,11 @@ namespace EvreRio
                                 Marshal.Copy(Util.StructToBytes(ref qrCard), 0, ptrSource, qrCardSize);
                                 ptrSource += qrCardSize;
                             }
+                            else
+                            {
+                                newBlobs[0].user.numCards--;
+                                ret += BioStarScannersV2.ErrorMessage((int)result, "Couldn't convert the QR code.");
+                            }
                             Marshal.FreeHGlobal(ptrFileName);
                         }
 
@@ -415,6 +420,8 @@ namespace EvreRio
                         else
                         {
                             newBlobs[0].user.numFingers += (byte)fingerprints;
+                            int fingersSize = Marshal.SizeOf(typeof(BS2Fingerprint)) * Math.Max(10, (int)newBlobs[0].user.numFingers);   // room for all the user's fingers
+                            newBlobs[0].fingerObjs = newBlobs[0].fingerObjs == IntPtr.Zero ? Marshal.AllocHGlobal(fingersSize) : Marshal.ReAllocHGlobal(newBlobs[0].fingerObjs, (IntPtr)fingersSize);
                         }
                         BioStarScannersV2.logMe(uiDevice, "userBlob[0].user.numFingers: " + newBlobs[0].user.numFingers.ToString());
                         IntPtr pointer = new IntPtr(((IntPtr)newBlobs[0].fingerObjs).ToInt64());
@@ -499,8 +506,9 @@ namespace EvreRio
                         BioStarScannersV2.logMe(uiDevice, "countfacesCompatible = "+countFacesCompatible.ToString());
                         int structSize = Marshal.SizeOf(typeof(BS2FaceExWarped));
                         BS2FaceExWarped[] faceEx = Util.AllocateStructureArray<BS2FaceExWarped>(1);
-                        newBlobs[0].faceExObjs = Marshal.AllocHGlobal(structSize * countFacesCompatible);
-                        IntPtr faceExObjsHeader = newBlobs[0].faceExObjs;
+                        int facesBefore = newUser || newBlobs[0].faceExObjs == IntPtr.Zero ? 0 : newBlobs[0].user.numFaces;   // an existing user keeps them
+                        newBlobs[0].faceExObjs = facesBefore == 0 ? Marshal.AllocHGlobal(structSize * countFacesCompatible) : Marshal.ReAllocHGlobal(newBlobs[0].faceExObjs, (IntPtr)(structSize * (facesBefore + countFacesCompatible)));
+                        IntPtr faceExObjsHeader = newBlobs[0].faceExObjs + structSize * facesBefore;
                         if (newUser)
                         {
                             newBlobs[0].user.numFaces = (byte)countFacesCompatible;
@@ -513,10 +521,12 @@ namespace EvreRio
                         newBlobs[0].settingEx.cardAuthMode = 0x15;//Card | pin
                         newBlobs[0].settingEx.idAuthMode = 0xff;//BS2 AUTH_MODE_MASK
 
+                        int facesWritten = 0;
                         for (int i = 0; i < (long)countfaces; i++)
                         {
                             BioStarScannersV2.logMe(uiDevice, "HEADER: ||" + fc[i, 0] + "||");
                             byte numberOfTemplate = 0;
+                            uint imageLength = 0;
                             foreach (string token in fc[i, 0].Split(','))
                             {
                                 string[] pair = token.Split(':');
@@ -526,7 +536,7 @@ namespace EvreRio
                                         numberOfTemplate = Convert.ToByte(pair[1]);
                                         break;
                                     case "imageLen":
-                                        Convert.ToUInt32(pair[1]);
+                                        imageLength = Convert.ToUInt32(pair[1]);
                                         break;
                                     default:
                                         break;
@@ -537,14 +547,14 @@ namespace EvreRio
                                 BioStarScannersV2.logMe(uiDevice, "Synching F2, template is FS2 format, skip this template");
                                 continue;
                             }
-                            byte faceIndex = (byte)((long)(newBlobs[0].user.numFaces - countfaces + 1) + i);
+                            byte faceIndex = (byte)(newBlobs[0].user.numFaces - countFacesCompatible + ++facesWritten);
                             byte flag = Convert.ToByte(1);
                             byte[] imageData = Convert.FromBase64String(fc[i, 1]);
                             byte[] templateData1 = Convert.FromBase64String(fc[i, 2]);
                             faceEx[0].faceIndex = faceIndex;
                             faceEx[0].numOfTemplate = numberOfTemplate;
                             faceEx[0].flag = flag;
-                            faceEx[0].imageLen = 32768;
+                            faceEx[0].imageLen = imageLength;
                             faceEx[0].imageData = new byte[40960];
                             Buffer.BlockCopy(imageData, 0, faceEx[0].imageData, 0, (int)imageData.Length);
                             for (int e = imageData.Length; e < 40960; e++) { //complete with 0
@@ -656,6 +666,8 @@ namespace EvreRio
                         {
                             newBlobs[0].user.numFaces += (byte)countFacesCompatible;
                         }
+                        if (newBlobs[0].user.numFaces > 5)   // more than the five allocated
+                            newBlobs[0].faceObjs = Marshal.ReAllocHGlobal(newBlobs[0].faceObjs, (IntPtr)(Marshal.SizeOf(typeof(BS2Face)) * newBlobs[0].user.numFaces));
                         IntPtr pointer = new IntPtr(((IntPtr)newBlobs[0].faceObjs).ToInt64());
                         pointer += Marshal.SizeOf(typeof(BS2Face)) * (newBlobs[0].user.numFaces - countFacesCompatible);
                         BioStarScannersV2.logMe(uiDevice, "countfaces: " + countfaces.ToString());
@@ -664,6 +676,7 @@ namespace EvreRio
                         Enum.TryParse<BS2FaceAuthModeEnum>("BIOMETRIC_ONLY", out output);
                         newBlobs[0].setting.fingerAuthMode = (byte)output;
 
+                        int facesWritten = 0;
                         for (int i = 0; i < (long)countfaces; i++)
                         {
                             BioStarScannersV2.logMe(uiDevice, "HEADER: ||" + fc[i, 0] + "||");
@@ -687,8 +700,8 @@ namespace EvreRio
                                 continue;
                             }
                             BioStarScannersV2.logMe(uiDevice, "i: " + i.ToString());
-                            byte faceIndex = (byte)((long)(newBlobs[0].user.numFaces - countfaces + 1) + i);
-                            BioStarScannersV2.logMe(uiDevice, "faceIndex: " + ((long)(newBlobs[0].user.numFaces - countfaces + 1) + i).ToString());
+                            byte faceIndex = (byte)(newBlobs[0].user.numFaces - countFacesCompatible + ++facesWritten);
+                            BioStarScannersV2.logMe(uiDevice, "faceIndex: " + faceIndex.ToString());
                             BioStarScannersV2.logMe(uiDevice, "numOfTemplate: " + numberOfTemplate.ToString());
                             byte flag = Convert.ToByte(0);
                             BioStarScannersV2.logMe(uiDevice, "image len: " + imageLength.ToString());
@@ -704,9 +717,9 @@ namespace EvreRio
                             pointer += 2;
                             Marshal.WriteInt16(pointer, (short)imageLength);
                             pointer += 4;
-                            Marshal.Copy(imageData, 0, pointer, 16384);
+                            Marshal.Copy(imageData, 0, pointer, Math.Min(imageData.Length, 16384));
                             pointer += 16384;
-                            Marshal.Copy(templateData, 0, pointer, 90240);
+                            Marshal.Copy(templateData, 0, pointer, Math.Min(templateData.Length, 90240));
                             pointer += 90240;
                         }
                     }
@@ -715,7 +728,7 @@ namespace EvreRio
                         ret += BioStarScannersV2.ErrorMessage((int)uiDevice, "Exception faceObjs:" + e.Message);
                     }
                 }
-                else
+                else if (newUser)   // an existing user keeps the faces buffered before
                 {
                     newBlobs[0].user.numFaces = 0;
                     newBlobs[0].faceObjs = (IntPtr)IntPtr.Zero;

@@ -42,6 +42,7 @@ namespace EvreRio
             }
 
             Marshal.FreeHGlobal(doorIDPtrToBeFreed);
+            API.BS2_ReleaseObject(doorPtr);
             if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                 return ErrorMessage((int)result, "Can't get door from device '" + 
                     m_DeviceHandle[idxDevice].ToString() + "," + m_DeviceID[idxDevice].ToString() + "," + m_NumOfDevice.ToString() + "'!");
@@ -263,7 +264,7 @@ namespace EvreRio
                     {
                         List<UInt32> scheduleIdsToRemove = new List<UInt32>();
                         scheduleIdsToRemove.Add(zoneToDelete.unlockScheduleID);
-                        API.CSP_BS2_RemoveAccessSchedule(sdkContext, deviceID, scheduleIdsToRemove.ToArray(), 1);
+                        result = (BS2ErrorCode)API.CSP_BS2_RemoveAccessSchedule(sdkContext, deviceID, scheduleIdsToRemove.ToArray(), 1);
                         if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                         {
                             API.BS2_ReleaseObject(zonesPtr);
@@ -436,6 +437,7 @@ namespace EvreRio
                     AccessLevelList4Device.Add(readlevel);
                     readPtr = new IntPtr(readPtr.ToInt64() + lvlSizeOfBS2AccessLevel);
                 }
+                API.BS2_ReleaseObject(lvlsPtr);
 
                 IntPtr accessLevelsFuturePtr3 = Marshal.AllocHGlobal(lvlSizeOfBS2AccessLevel * AccessLevelList4Device.Count);
                 IntPtr accessLevelsFuturePtr4 = accessLevelsFuturePtr3;
@@ -590,6 +592,8 @@ namespace EvreRio
                 if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                     return ErrorMessage((int)deviceID, "Exception Device_Add_AG_TS_WithIOSerial BS2_GetSlaveDevice:" + result.ToString());
 
+                if (numSlaveDevice != 1)
+                    API.BS2_ReleaseObject(slaveDevicePtr);
                 if(numSlaveDevice == 0)
                     return ErrorMessage((int)deviceID, "Device_Add_AG_TS_WithIOSerial: io_serial_number set but no SLAVE device found");
 
@@ -754,7 +758,14 @@ namespace EvreRio
                     }
                 }
                 if (t > 0)
-                    API.BS2_RemoveUser(sdkContext, deviceID, uidPtr, (UInt32)t);
+                {
+                    int result = API.BS2_RemoveUser(sdkContext, deviceID, uidPtr, (UInt32)t);
+                    if (result != (int)BS2ErrorCode.BS_SDK_SUCCESS)
+                    {
+                        Marshal.FreeHGlobal(uidPtr);   // the users stay marked for clearing
+                        return ErrorMessage(result, "User_Clear: Can't remove users from [" + deviceID.ToString() + "]");
+                    }
+                }
             }
             catch (Exception e)
             {

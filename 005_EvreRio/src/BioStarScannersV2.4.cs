@@ -164,10 +164,11 @@ namespace EvreRio
             IntPtr usersPtr = IntPtr.Zero;
             uint numSchedules = 0;
             // TS are common to all devices
-            if (API.BS2_GetAllAccessSchedule(sdkContext, (uint)m_DeviceHandle[i], out usersPtr, out numSchedules) != (int)BS2ErrorCode.BS_SDK_SUCCESS)
+            if (API.BS2_GetAllAccessSchedule(sdkContext, m_DeviceID[i], out usersPtr, out numSchedules) != (int)BS2ErrorCode.BS_SDK_SUCCESS)
                 return -1;
             else
             {
+                API.BS2_ReleaseObject(usersPtr);
                 return (int)numSchedules;
             }
         }
@@ -176,10 +177,11 @@ namespace EvreRio
 
             IntPtr groupsPtr = IntPtr.Zero;
             uint numGroups = 0;
-            if (API.BS2_GetAllAccessGroup(sdkContext, (uint)m_DeviceHandle[i], out groupsPtr, out numGroups) != (int)BS2ErrorCode.BS_SDK_SUCCESS)
+            if (API.BS2_GetAllAccessGroup(sdkContext, m_DeviceID[i], out groupsPtr, out numGroups) != (int)BS2ErrorCode.BS_SDK_SUCCESS)
                 return -1;
             else
             {
+                API.BS2_ReleaseObject(groupsPtr);
                 return  (int) numGroups;
             }
         }
@@ -257,7 +259,7 @@ namespace EvreRio
             {
                 return ErrorMessage((int)deviceID, "Device_GetIPInfo Exception:" + e.Message);
             }
-            API.BS2_DisconnectDevice(sdkContext, deviceID);
+            Device_Disconnect(deviceID);
             return sRetValue;
         }
         public string Device_GetAll_TimeSchedules(int idx)

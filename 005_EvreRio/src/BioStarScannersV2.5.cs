@@ -49,7 +49,7 @@ namespace EvreRio
                     return ErrorMessage((int)result, "Got error on BS2_GetIPConfigExt.");
                 }
 
-                return Encoding.UTF8.GetString(configExt.restAPIUrl);
+                return Encoding.UTF8.GetString(configExt.restAPIUrl).TrimEnd('\0');
             }
             catch (Exception e) { return e.ToString(); }
 

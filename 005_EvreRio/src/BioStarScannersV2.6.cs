@@ -180,6 +180,7 @@ namespace EvreRio
                             ptr = (IntPtr)((long)ptr + structSize);
                         }
                     }
+                    API.BS2_ReleaseObject(pOut);
                 }
                 // Allocate memory.
                 int objsize = Marshal.SizeOf(typeof(BS2TimedAntiPassbackZone));

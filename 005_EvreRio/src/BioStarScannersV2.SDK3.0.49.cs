@@ -19,7 +19,7 @@ using System.Text;
 				BS2ErrorCode err;
 				if (getDuressCardlist(deviceID, duressCardlist) == true && duressCardlist.Count + 1 > 1000)
 				{
-					tmp += ErrorMessage((int)deviceID, "DuressCardlists can't exceeds the allowable limit[" + 1000 + "]");
+					return ErrorMessage((int)deviceID, "DuressCardlists can't exceeds the allowable limit[" + 1000 + "]");
 				}
 				BS2DuressCardList newDuressCardlist = Util.AllocateStructure<BS2DuressCardList>();
 				Array.Copy(cardData, newDuressCardlist.cardID, 32);
@@ -55,7 +55,8 @@ using System.Text;
 					}
 					Marshal.FreeHGlobal(cardListPtr);
 				}
-			} catch (Exception) {
+			} catch (Exception e) {
+				tmp += ErrorMessage((int)deviceID, "addToDuressCardList exception: " + e.Message);
 			}
 			return tmp;
 		}
@@ -129,6 +130,7 @@ using System.Text;
 								_ip = _ip + cardsize;
 							}
 						}
+						ReleaseUserObjects(userBlobBufferr[i]);
 					}
 				}else
 				{
@@ -244,6 +246,7 @@ using System.Text;
 										_ip = _ip + cardsize;
 									}
 								}
+								ReleaseUserObjects(userBlobBufferr[i]);
 							}
 						}
 					}
@@ -352,6 +355,8 @@ using System.Text;
 								authConfig.numOperators = (byte)(numOperators - 1);
 								numOperators = authConfig.numOperators;
 								err = (BS2ErrorCode)API.BS2_SetAuthConfigExt(sdkContext, deviceID, ref authConfig);
+								if (err != BS2ErrorCode.BS_SDK_SUCCESS)
+									return "BS2_SetAuthConfigExt error: " + err;   // Upload removes them by the auth config then
 							}
 						}
 					}
@@ -438,6 +443,14 @@ using System.Text;
 				return 10;
 			}
 			return 1000;
+		}
+
+		// Releases what the SDK allocated for a user it read
+		private static void ReleaseUserObjects(BS2UserFaceExBlob user)
+		{
+			foreach (IntPtr obj in new[] { user.cardObjs, user.fingerObjs, user.faceObjs, user.faceExObjs })
+				if (obj != IntPtr.Zero)
+					API.BS2_ReleaseObject(obj);
 		}
 
 		public void FreeUserBlobBuffer(uint deviceID)
@@ -635,6 +648,9 @@ using System.Text;
 					{
 						API.BS2_ReleaseObject(userPageBuffer[j].faceObjs);
 						userPageBuffer[j].faceObjs = IntPtr.Zero;
+						if (userPageBuffer[j].faceExObjs != IntPtr.Zero)
+							API.BS2_ReleaseObject(userPageBuffer[j].faceExObjs);
+						userPageBuffer[j].faceExObjs = IntPtr.Zero;
 					}
 				}
 				start += end;

@@ -12,6 +12,7 @@ namespace EvreRio {
         private const int INTERFACESAFE_FOR_UNTRUSTED_CALLER = 1;
         private const int INTERFACESAFE_FOR_UNTRUSTED_DATA = 2;
         private const int S_OK = 0;
+        private const int E_FAIL = unchecked((int)0x80004005);
         public const bool m_DEBUGGING_MODE = true;
         public const int HANDLE_INVALID = -1;
         public const int HANDLE_CONNECTED = 1;
@@ -38,12 +39,12 @@ namespace EvreRio {
 
         public int GetInterfaceSafetyOptions(ref Guid riid, out int pdwSupportedOptions, out int pdwEnabledOptions) {
             pdwSupportedOptions = INTERFACESAFE_FOR_UNTRUSTED_DATA | INTERFACESAFE_FOR_UNTRUSTED_CALLER;
-            pdwEnabledOptions = INTERFACESAFE_FOR_UNTRUSTED_DATA | INTERFACESAFE_FOR_UNTRUSTED_CALLER;
+            pdwEnabledOptions = 0;   // not safe for untrusted scripts: it writes users and cards to devices
             return S_OK;
         }
 
         public int SetInterfaceSafetyOptions(ref Guid riid, int dwOptionSetMask, int dwEnabledOptions) {
-            return S_OK;
+            return (dwOptionSetMask & dwEnabledOptions) == 0 ? S_OK : E_FAIL;   // never made safe for untrusted callers or data
         }
 
         public String Initialise_BSSDK() {
@@ -122,6 +123,7 @@ namespace EvreRio {
                     DeviceID = Convert.ToUInt32(Marshal.ReadInt32(deviceIDBuf, (int)(i * sizeof(uint))));
                     rc = (BS2ErrorCode)API.BS2_GetDeviceInfo(sdkContext, DeviceID, out deviceInfo);
                     if (rc != BS2ErrorCode.BS_SDK_SUCCESS) {
+                        API.BS2_ReleaseObject(deviceIDBuf);
                         return ErrorMessage((int)rc, "Can't get device information.");
                     }
                     m_DeviceID[i] = DeviceID;

@@ -4,7 +4,7 @@ namespace EvreRio
     using System.Runtime.InteropServices;
 
     /// <summary>
-    /// ActiveX "safe for scripting" interface: tells a browser host that the control
+    /// ActiveX "safe for scripting" interface: tells a browser host whether the control
     /// may be driven by untrusted scripts and fed untrusted data.
     /// </summary>
     [ComVisible(true)]
