@@ -1,5 +1,5 @@
 // Stand-in for Suprema's BioStar 2 SDK (the native BS_SDK_V2.dll and the API and Util classes of its C#
-// wrapper), written from the calls that 005_EvreRio makes, not from Suprema's code. It simulates the SDK 2
+// wrapper), written from the calls that EvreRio makes, not from Suprema's code. It simulates the SDK 2
 // terminals of the devices file (see stubs/Terminals.cs); an RS-485 slave answers through its master.
 // Each terminal keeps what the program writes to it in memory; reads answer from that state.
 using System;

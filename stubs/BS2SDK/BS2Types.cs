@@ -1,5 +1,5 @@
 // Stand-in for the types of Suprema's BioStar 2 SDK C# wrapper, written from the members that
-// 005_EvreRio uses, not from Suprema's code: result codes, enums, and the structs that EvreRio marshals,
+// EvreRio uses, not from Suprema's code: result codes, enums, and the structs that EvreRio marshals,
 // laid out to agree with what EvreRio allocates, indexes and copies by hand.
 using System;
 using System.Runtime.InteropServices;

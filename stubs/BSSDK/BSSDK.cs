@@ -1,5 +1,5 @@
 // Stand-in for Suprema's BioStar SDK 1 (the native BS_SDK.dll and its C# class BSSDK), written from
-// the calls that 004_ElbeTra makes, not from Suprema's code. It simulates the SDK 1 terminals of the
+// the calls that ElbeTra makes, not from Suprema's code. It simulates the SDK 1 terminals of the
 // devices file (see stubs/Terminals.cs): each keeps its users, time schedules, access groups, clock
 // and event log in memory. Results: 0 on success, a named negative code otherwise.
 using System;
