@@ -246,7 +246,7 @@ namespace ElbeTra
             if (!newDevice)
             {
                 maxIDx = (UInt32)m_NumOfDevice;
-                m_DeviceType[m_NumOfDevice] = (Int32)deviceType;
+                m_DeviceType[m_NumOfDevice] = deviceType;
                 m_DeviceAddr[m_NumOfDevice] = this.GetUINTFromIP(ip);
                 m_DevicePort[m_NumOfDevice] = port;
                 m_DeviceID[m_NumOfDevice] = (UInt32)deviceID;
@@ -569,7 +569,7 @@ namespace ElbeTra
                                     fmpOffset = 0;
                                     for (int j = 0; j < BS_FST_MAX_FACE_TEMPLATE; j++)
                                     {
-                                        Buffer.BlockCopy(fmpData, fmpOffset, m_FaceTemplate, templateOffset, (int)h.faceLen[j]);
+                                        Buffer.BlockCopy(fmpData, fmpOffset, m_FaceTemplate, templateOffset, h.faceLen[j]);
                                         templateOffset += h.faceLen[j];
                                         fmpOffset += h.faceLen[j];
                                     }
@@ -596,12 +596,12 @@ namespace ElbeTra
                         string[] arr1 = startDate.Split(new char[] { '/' });
                         string[] arr2 = expiryDate.Split(new char[] { '/' });
 
-                        DateTime startTime = new DateTime((Int16)Convert.ToInt16(arr1[2]),
-                                (Int16)Convert.ToInt16(arr1[1]),
-                                (Int16)Convert.ToInt16(arr1[0]));
-                        DateTime expiryTime = new DateTime((Int16)Convert.ToInt16(arr2[2]),
-                                (Int16)Convert.ToInt16(arr2[1]),
-                                (Int16)Convert.ToInt16(arr2[0]));
+                        DateTime startTime = new DateTime(Convert.ToInt16(arr1[2]),
+                                Convert.ToInt16(arr1[1]),
+                                Convert.ToInt16(arr1[0]));
+                        DateTime expiryTime = new DateTime(Convert.ToInt16(arr2[2]),
+                                Convert.ToInt16(arr2[1]),
+                                Convert.ToInt16(arr2[0]));
                         user.startDateTime = (uint)((startTime.Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks) / 10000000L);
                         user.expireDateTime = (uint)((expiryTime.Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks) / 10000000L);
 
@@ -783,10 +783,10 @@ namespace ElbeTra
                         // Create the structure
                         if (((m_DeviceType[ii] == BS_DEVICE_BIOENTRY_PLUS) || (m_DeviceType[ii] == BS_DEVICE_BIOENTRY_W)) && isDuressCard)
                         {
-                            AllocateStructureArray<BEUserHdr_DuressCard>(USERS_BUFFER_MAX_SIZE).CopyTo((System.Array)structDuressUsers, 0);
+                            AllocateStructureArray<BEUserHdr_DuressCard>(USERS_BUFFER_MAX_SIZE).CopyTo(structDuressUsers, 0);
                             if (usersDuressBufferByDeviceId.ContainsKey(deviceIDKey))// copying the users we already had
                             {
-                                usersDuressBufferByDeviceId[deviceIDKey].CopyTo((System.Array)structDuressUsers, 0);
+                                usersDuressBufferByDeviceId[deviceIDKey].CopyTo(structDuressUsers, 0);
                             }
 
                             structDuressUsers[countDuressUsers] = FillUserInfo_BE_DuressCard("add", userID, userName, userPwd,
@@ -803,10 +803,10 @@ namespace ElbeTra
                         }
                         else
                         {
-                            AllocateStructureArray<BEUserHdr>(USERS_BUFFER_MAX_SIZE).CopyTo((System.Array)structUsers, 0);
+                            AllocateStructureArray<BEUserHdr>(USERS_BUFFER_MAX_SIZE).CopyTo(structUsers, 0);
                             if (usersBufferByDeviceId.ContainsKey(deviceIDKey))// copying the users we already had
                             {
-                                usersBufferByDeviceId[deviceIDKey].CopyTo((System.Array)structUsers, 0);
+                                usersBufferByDeviceId[deviceIDKey].CopyTo(structUsers, 0);
                             }
                             structUsers[countUsers] = FillUserInfo_BE("add", userID, userName, userPwd,
                                     fingerprints, fingerChecksum1, fingerChecksum2,
@@ -825,10 +825,10 @@ namespace ElbeTra
                         // Create the structure
                         if (isDuressCard)
                         {
-                            AllocateStructureArray<BSUserHdrEx_DuressCard>(USERS_BUFFER_MAX_SIZE).CopyTo((System.Array)structDuressUsers, 0);
+                            AllocateStructureArray<BSUserHdrEx_DuressCard>(USERS_BUFFER_MAX_SIZE).CopyTo(structDuressUsers, 0);
                             if(usersDuressBufferByDeviceId.ContainsKey(deviceIDKey)) // copying the users we already had
                             {
-                                usersDuressBufferByDeviceId[deviceIDKey].CopyTo((System.Array)structDuressUsers, 0);
+                                usersDuressBufferByDeviceId[deviceIDKey].CopyTo(structDuressUsers, 0);
                             }
 
                             structDuressUsers[countDuressUsers] = FillUserInfo_BIOSTATIONE_DuressCard("add", userID, userName, userPwd,
@@ -843,10 +843,10 @@ namespace ElbeTra
                             countDuressUsers++;
                         }
                         else{
-                            AllocateStructureArray<BSUserHdrEx>(USERS_BUFFER_MAX_SIZE).CopyTo((System.Array)structUsers, 0);
+                            AllocateStructureArray<BSUserHdrEx>(USERS_BUFFER_MAX_SIZE).CopyTo(structUsers, 0);
                             if (usersBufferByDeviceId.ContainsKey(deviceIDKey)) // copying the users we already had
                             {
-                                usersBufferByDeviceId[deviceIDKey].CopyTo((System.Array)structUsers, 0);
+                                usersBufferByDeviceId[deviceIDKey].CopyTo(structUsers, 0);
                             }
 
                             structUsers[countUsers] = FillUserInfo_BIOSTATION("add", userID, userName, userPwd,
@@ -864,10 +864,10 @@ namespace ElbeTra
                     else if (m_DeviceType[ii] == BS_DEVICE_XSTATION)
                     {
                         // Create the structure
-                        AllocateStructureArray<XSUserHdr>(USERS_BUFFER_MAX_SIZE).CopyTo((System.Array)structUsers, 0);
+                        AllocateStructureArray<XSUserHdr>(USERS_BUFFER_MAX_SIZE).CopyTo(structUsers, 0);
                         if (usersBufferByDeviceId.ContainsKey(deviceIDKey)) // copying the users we already had
                         {
-                            usersBufferByDeviceId[deviceIDKey].CopyTo((System.Array)structUsers, 0);
+                            usersBufferByDeviceId[deviceIDKey].CopyTo(structUsers, 0);
                         }
 
                         structUsers[countUsers] = FillUserInfo_XSTATION("add", userID, userName, userPwd,
@@ -884,10 +884,10 @@ namespace ElbeTra
                     else if (m_DeviceType[ii] == BS_DEVICE_BIOSTATION_T2)
                     {
                         // Create the structure
-                        AllocateStructureArray<BS2UserHdr>(USERS_BUFFER_MAX_SIZE).CopyTo((System.Array)structUsers, 0);
+                        AllocateStructureArray<BS2UserHdr>(USERS_BUFFER_MAX_SIZE).CopyTo(structUsers, 0);
                         if (usersBufferByDeviceId.ContainsKey(deviceIDKey)) // copying the users we already had
                         {
-                            usersBufferByDeviceId[deviceIDKey].CopyTo((System.Array)structUsers, 0);
+                            usersBufferByDeviceId[deviceIDKey].CopyTo(structUsers, 0);
                         }
 
                         structUsers[countUsers] = FillUserInfo_BIOSTATION_2("add", userID, userName, userPwd,
@@ -932,7 +932,7 @@ namespace ElbeTra
             for (int i = 0; i < count; i++)
             {
                 arr[i] = (T)Marshal.PtrToStructure(ptr, typeof(T));
-                ptr = (IntPtr)((long)ptr + (long)rawdatasize);
+                ptr = (IntPtr)((long)ptr + rawdatasize);
             }
             Marshal.FreeHGlobal(pnt);
             return arr;
@@ -1066,7 +1066,7 @@ namespace ElbeTra
                 for (int userIndex = enrolledNumberOfUsers; userIndex < enrolledNumberOfUsers + numOfUserPerCallF; userIndex++)
                 {
                     Marshal.StructureToPtr(usersBufferByUsersByDevice[deviceIDKey][userIndex], currentUserStruct, true);
-                    currentUserStruct = (IntPtr)((long)currentUserStruct + (long)sizeOfUserType);
+                    currentUserStruct = (IntPtr)((long)currentUserStruct + sizeOfUserType);
 
                     // Just count how many buffer are we going to send
                     numberOfTemplatesToProcess += templatesUsersCountByDeviceToCheck[deviceIDKey][userIndex];
@@ -1432,10 +1432,10 @@ namespace ElbeTra
                 String[] arr1 = startDate.Split(new char[] { '/' });
                 String[] arr2 = expiryDate.Split(new char[] { '/' });
 
-                DateTime startTime = new DateTime((Int16)Convert.ToInt16(arr1[2]),
-                        (Int16)Convert.ToInt16(arr1[1]), (Int16)Convert.ToInt16(arr1[0]));
-                DateTime expiryTime = new DateTime((Int16)Convert.ToInt16(arr2[2]),
-                        (Int16)Convert.ToInt16(arr2[1]), (Int16)Convert.ToInt16(arr2[0]));
+                DateTime startTime = new DateTime(Convert.ToInt16(arr1[2]),
+                        Convert.ToInt16(arr1[1]), Convert.ToInt16(arr1[0]));
+                DateTime expiryTime = new DateTime(Convert.ToInt16(arr2[2]),
+                        Convert.ToInt16(arr2[1]), Convert.ToInt16(arr2[0]));
                 w.startDateTime = (uint)((startTime.Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks) / 10000000L);
                 w.expireDateTime = (uint)((expiryTime.Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks) / 10000000L);
 
@@ -1534,10 +1534,10 @@ namespace ElbeTra
             String[] arr1 = startDate.Split(new char[] { '/' });
             String[] arr2 = expiryDate.Split(new char[] { '/' });
 
-            DateTime startTime = new DateTime((Int16)Convert.ToInt16(arr1[2]),
-                    (Int16)Convert.ToInt16(arr1[1]), (Int16)Convert.ToInt16(arr1[0]));
-            DateTime expiryTime = new DateTime((Int16)Convert.ToInt16(arr2[2]),
-                    (Int16)Convert.ToInt16(arr2[1]), (Int16)Convert.ToInt16(arr2[0]));
+            DateTime startTime = new DateTime(Convert.ToInt16(arr1[2]),
+                    Convert.ToInt16(arr1[1]), Convert.ToInt16(arr1[0]));
+            DateTime expiryTime = new DateTime(Convert.ToInt16(arr2[2]),
+                    Convert.ToInt16(arr2[1]), Convert.ToInt16(arr2[0]));
             w.startDateTime = (uint)((startTime.Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks) / 10000000L);
             w.expireDateTime = (uint)((expiryTime.Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks) / 10000000L);
 
@@ -1612,7 +1612,7 @@ namespace ElbeTra
             for (int i = 0; i < userName.Length; i++)
             {
                 if (i < 33)
-                    user.name[i] = (ushort)namePtr[i];
+                    user.name[i] = namePtr[i];
             }
 
             if (!String.IsNullOrEmpty(userPwd))
@@ -1620,7 +1620,7 @@ namespace ElbeTra
                 char[] passwordPtr = userPwd.ToCharArray();
                 for (int i = 0; i < userPwd.Length; i++)
                     if (i < 17)
-                        user.password[i] = (ushort)passwordPtr[i];
+                        user.password[i] = passwordPtr[i];
             }
 
             user.disabled = 0;
@@ -1632,10 +1632,10 @@ namespace ElbeTra
             String[] arr1 = sd.Split(new char[] { '/' });
             String[] arr2 = ed.Split(new char[] { '/' });
 
-            DateTime startTime = new DateTime((Int16)Convert.ToInt16(arr1[2]),
-                    (Int16)Convert.ToInt16(arr1[1]), (Int16)Convert.ToInt16(arr1[0]));
-            DateTime expiryTime = new DateTime((Int16)Convert.ToInt16(arr2[2]),
-                    (Int16)Convert.ToInt16(arr2[1]), (Int16)Convert.ToInt16(arr2[0]));
+            DateTime startTime = new DateTime(Convert.ToInt16(arr1[2]),
+                    Convert.ToInt16(arr1[1]), Convert.ToInt16(arr1[0]));
+            DateTime expiryTime = new DateTime(Convert.ToInt16(arr2[2]),
+                    Convert.ToInt16(arr2[1]), Convert.ToInt16(arr2[0]));
             user.startDateTime = (uint)((startTime.Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks) / 10000000L);
             user.expireDateTime = (uint)((expiryTime.Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks) / 10000000L);
 
@@ -1706,7 +1706,7 @@ namespace ElbeTra
                 for (int i = 0; i < userName.Length; i++)
                 {
                     if (i < 33)
-                        user.name[i] = (ushort)namePtr[i];
+                        user.name[i] = namePtr[i];
                 }
 
                 if (!String.IsNullOrEmpty(userPwd))
@@ -1714,7 +1714,7 @@ namespace ElbeTra
                     char[] passwordPtr = userPwd.ToCharArray();
                     for (int i = 0; i < userPwd.Length; i++)
                         if (i < user.password.Length)
-                            user.password[i] = (ushort)passwordPtr[i];
+                            user.password[i] = passwordPtr[i];
                 }
 
                 user.disabled = 0;
@@ -1732,19 +1732,19 @@ namespace ElbeTra
                 String[] arr1 = sd.Split(new char[] { '/' });
                 String[] arr2 = ed.Split(new char[] { '/' });
 
-                DateTime startTime = new DateTime((Int16)Convert.ToInt16(arr1[2]),
-                        (Int16)Convert.ToInt16(arr1[1]), (Int16)Convert.ToInt16(arr1[0]));
-                DateTime expiryTime = new DateTime((Int16)Convert.ToInt16(arr2[2]),
-                        (Int16)Convert.ToInt16(arr2[1]), (Int16)Convert.ToInt16(arr2[0]));
+                DateTime startTime = new DateTime(Convert.ToInt16(arr1[2]),
+                        Convert.ToInt16(arr1[1]), Convert.ToInt16(arr1[0]));
+                DateTime expiryTime = new DateTime(Convert.ToInt16(arr2[2]),
+                        Convert.ToInt16(arr2[1]), Convert.ToInt16(arr2[0]));
                 user.startDateTime = (uint)((startTime.Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks) / 10000000L);
                 user.expireDateTime = (uint)((expiryTime.Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks) / 10000000L);
 
                 user.duress[0] = 0;
                 user.duress[1] = 0;
                 if (duress1 == 1)
-                    user.duress[0] = (byte)1;
+                    user.duress[0] = 1;
                 if (duress2 == 1)
-                    user.duress[1] = (byte)1;
+                    user.duress[1] = 1;
 
                 if (authMode == 0)
                     user.authMode = 0;
@@ -1828,17 +1828,17 @@ namespace ElbeTra
             {
                 arr1 = startDate.Split(new char[] { '-' });
                 arr2 = expiryDate.Split(new char[] { '-' });
-                startTime = new DateTime((Int16)Convert.ToInt16(arr1[0]),
-                        (Int16)Convert.ToInt16(arr1[1]), (Int16)Convert.ToInt16(arr1[2]));
-                expiryTime = new DateTime((Int16)Convert.ToInt16(arr2[0]),
-                        (Int16)Convert.ToInt16(arr2[1]), (Int16)Convert.ToInt16(arr2[2]));
+                startTime = new DateTime(Convert.ToInt16(arr1[0]),
+                        Convert.ToInt16(arr1[1]), Convert.ToInt16(arr1[2]));
+                expiryTime = new DateTime(Convert.ToInt16(arr2[0]),
+                        Convert.ToInt16(arr2[1]), Convert.ToInt16(arr2[2]));
             }else{
                 arr1 = startDate.Split(new char[] { '/' });
                 arr2 = expiryDate.Split(new char[] { '/' });
-                startTime = new DateTime((Int16)Convert.ToInt16(arr1[2]),
-                        (Int16)Convert.ToInt16(arr1[1]), (Int16)Convert.ToInt16(arr1[0]));
-                expiryTime = new DateTime((Int16)Convert.ToInt16(arr2[2]),
-                        (Int16)Convert.ToInt16(arr2[1]), (Int16)Convert.ToInt16(arr2[0]));
+                startTime = new DateTime(Convert.ToInt16(arr1[2]),
+                        Convert.ToInt16(arr1[1]), Convert.ToInt16(arr1[0]));
+                expiryTime = new DateTime(Convert.ToInt16(arr2[2]),
+                        Convert.ToInt16(arr2[1]), Convert.ToInt16(arr2[0]));
             }
             
             u.startTime = (int)((startTime.Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks) / 10000000L);
@@ -1929,19 +1929,19 @@ namespace ElbeTra
             {
                 arr1 = startDate.Split(new char[] { '-' });
                 arr2 = expiryDate.Split(new char[] { '-' });
-                startTime = new DateTime((Int16)Convert.ToInt16(arr1[0]),
-                        (Int16)Convert.ToInt16(arr1[1]), (Int16)Convert.ToInt16(arr1[2]));
-                expiryTime = new DateTime((Int16)Convert.ToInt16(arr2[0]),
-                        (Int16)Convert.ToInt16(arr2[1]), (Int16)Convert.ToInt16(arr2[2]));
+                startTime = new DateTime(Convert.ToInt16(arr1[0]),
+                        Convert.ToInt16(arr1[1]), Convert.ToInt16(arr1[2]));
+                expiryTime = new DateTime(Convert.ToInt16(arr2[0]),
+                        Convert.ToInt16(arr2[1]), Convert.ToInt16(arr2[2]));
             }
             else
             {
                 arr1 = startDate.Split(new char[] { '/' });
                 arr2 = expiryDate.Split(new char[] { '/' });
-                startTime = new DateTime((Int16)Convert.ToInt16(arr1[2]),
-                        (Int16)Convert.ToInt16(arr1[1]), (Int16)Convert.ToInt16(arr1[0]));
-                expiryTime = new DateTime((Int16)Convert.ToInt16(arr2[2]),
-                        (Int16)Convert.ToInt16(arr2[1]), (Int16)Convert.ToInt16(arr2[0]));
+                startTime = new DateTime(Convert.ToInt16(arr1[2]),
+                        Convert.ToInt16(arr1[1]), Convert.ToInt16(arr1[0]));
+                expiryTime = new DateTime(Convert.ToInt16(arr2[2]),
+                        Convert.ToInt16(arr2[1]), Convert.ToInt16(arr2[0]));
             }
 
             u.startTime = (int)((startTime.Ticks - new DateTime(1970, 1, 1, 0, 0, 0).Ticks) / 10000000L);
@@ -2627,10 +2627,10 @@ namespace ElbeTra
             Hashtable h = GetAGList(deviceID);
             if (h.Contains(g_id + "_" + ts_id))
             {
-                Object o = (Object)h[g_id + "_" + ts_id];
+                Object o = h[g_id + "_" + ts_id];
                 if (o != null)
                 {
-                    string idx = (string)o.ToString();
+                    string idx = o.ToString();
                     Int32.TryParse(idx, out rIDX);
                 }
             }
@@ -2671,10 +2671,10 @@ namespace ElbeTra
                 Hashtable h = GetTSList(deviceID);
                 if (h.Contains(key))
                 {
-                    object o = (object)h[key];
+                    object o = h[key];
                     if (o != null)
                     {
-                        string idx_s = (string)o.ToString();
+                        string idx_s = o.ToString();
                         Int32.TryParse(idx_s, out tsIDX);
                     }
                 }
@@ -3015,7 +3015,7 @@ namespace ElbeTra
             System.Net.IPAddress ipAddress = new System.Net.IPAddress(m_DeviceAddr[i]);
             String deviceIP = ipAddress.ToString() + ":" + m_DevicePort[i];
             Int32 result;
-            result = BS_OpenSocket(ipAddress.ToString(), (Int32)m_DevicePort[i], ref m_DeviceHandle[i]);
+            result = BS_OpenSocket(ipAddress.ToString(), m_DevicePort[i], ref m_DeviceHandle[i]);
             if (result != 0)
             {
                 return ErrorMessage(result, "Can't OpenSocket to [" + deviceIP + "]");

@@ -98,10 +98,10 @@ namespace EvreRio
                 for (int x = 0; x < tsName.Length; x++)
                 {
                     if (x < (BS2Environment.BS2_MAX_NAME_LEN - 1))
-                        chtsName[x] = (Char)tsName[x];
+                        chtsName[x] = tsName[x];
                 }
                 byte[] bname = Encoding.UTF8.GetBytes(chtsName);
-                System.Array.Clear(ts.name, 0, (int)BS2Environment.BS2_MAX_NAME_LEN);
+                System.Array.Clear(ts.name, 0, BS2Environment.BS2_MAX_NAME_LEN);
                 System.Array.Copy(bname, ts.name, bname.Length);
                 ts.numHolidaySchedules = 0;
                 ts.isDaily = 0;
@@ -264,7 +264,7 @@ namespace EvreRio
                     {
                         List<UInt32> scheduleIdsToRemove = new List<UInt32>();
                         scheduleIdsToRemove.Add(zoneToDelete.unlockScheduleID);
-                        result = (BS2ErrorCode)API.CSP_BS2_RemoveAccessSchedule(sdkContext, deviceID, scheduleIdsToRemove.ToArray(), 1);
+                        result = API.CSP_BS2_RemoveAccessSchedule(sdkContext, deviceID, scheduleIdsToRemove.ToArray(), 1);
                         if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                         {
                             API.BS2_ReleaseObject(zonesPtr);
@@ -292,7 +292,7 @@ namespace EvreRio
                 lockunlockzone.zoneID = Convert.ToUInt32(intasset);
 
                 byte[] bname = Encoding.UTF8.GetBytes(ts_name);
-                System.Array.Clear(lockunlockzone.name, 0, (int)BS2Environment.BS2_MAX_NAME_LEN);
+                System.Array.Clear(lockunlockzone.name, 0, BS2Environment.BS2_MAX_NAME_LEN);
                 System.Array.Copy(bname, lockunlockzone.name, bname.Length);
 
 
@@ -367,10 +367,10 @@ namespace EvreRio
                 for (int x = 0; x < alName.Length; x++)
                 {
                     if (x < (BS2Environment.BS2_MAX_NAME_LEN - 1))
-                        chlvlName[x] = (Char)alName[x];
+                        chlvlName[x] = alName[x];
                 }
                 byte[] bname = Encoding.UTF8.GetBytes(chlvlName);
-                System.Array.Clear(level.name, 0, (int)BS2Environment.BS2_MAX_NAME_LEN);
+                System.Array.Clear(level.name, 0, BS2Environment.BS2_MAX_NAME_LEN);
                 System.Array.Copy(bname, level.name, bname.Length);
 
                 level.numDoorSchedules = 1;
@@ -413,7 +413,7 @@ namespace EvreRio
                 IntPtr readPtr = lvlsPtr;
                 int lvlSizeOfBS2AccessLevel = Marshal.SizeOf(typeof(BS2AccessLevel));
 
-                for (int i = 0; i < (long)numLvls; i++)
+                for (int i = 0; i < numLvls; i++)
                 {
                     BS2AccessLevel readlevel = (BS2AccessLevel)Marshal.PtrToStructure(readPtr, typeof(BS2AccessLevel));
                     Boolean lookForDoor = true;
@@ -654,7 +654,7 @@ namespace EvreRio
                     accessGroup.id = (UInt32)M_ag;
                     groupName = g_id.ToString() + "_" + ts_id.ToString() + "#" + groupName;
 
-                    accessGroup.name = new byte[(int)BS2Environment.BS2_MAX_NAME_LEN];
+                    accessGroup.name = new byte[BS2Environment.BS2_MAX_NAME_LEN];
                     byte[] bgName = Encoding.UTF8.GetBytes(groupName);
 
                     for (int i = 0; i < groupName.Length; i++)

@@ -85,7 +85,7 @@ namespace EvreRio
             {
                 return ErrorMessage((int)result, "Got error on BS2_GetFactoryConfig.");
             }
-            UInt16 cardModel = (UInt16)0;
+            UInt16 cardModel = 0;
             string modelName = Encoding.UTF8.GetString(factoryConfig.modelName).TrimEnd('\0');
             IntPtr modelNamePtr = Marshal.StringToHGlobalAnsi(modelName);
 
@@ -141,7 +141,7 @@ namespace EvreRio
         }
         private void enterSmartcardKey(byte[] dst)
         {
-            for (int i = 0 ; i < dst.Length; i++) {  dst[i] = (byte)0xff; }
+            for (int i = 0 ; i < dst.Length; i++) {  dst[i] = 0xff; }
         }
 
         public string WriteSmartCard(UInt32 deviceID, string userID, string stemplateData1, string stemplateData2, byte duress1, byte duress2, int numberOfTemplates, string sd, string ed, string accessGroup, string pinCodeStr, int useFaceTemplate)
@@ -193,7 +193,7 @@ namespace EvreRio
                 Marshal.FreeHGlobal(pinPtr);  
             }
             if (Convert.ToBoolean(info.fingerSupported)) { smartCard.header.numOfTemplate = (byte)numberOfTemplates; }
-            else { smartCard.header.numOfTemplate = (byte)0; }
+            else { smartCard.header.numOfTemplate = 0; }
 
             Array.Clear(smartCard.credentials.templateData, 0, 1536);
                 if (smartCard.header.numOfTemplate > 0)
@@ -210,7 +210,7 @@ namespace EvreRio
                         for (int j = 0; j < dataLength; ++j) { template[j] = templateData[j]; }
                         Array.Copy(template, 0, smartCard.credentials.templateData, i * smartCard.header.templateSize, smartCard.header.templateSize);
                 }
-                    smartCard.header.duressMask = (duress1 == (byte)1) || (duress2 == (byte)1) ? (byte)1 : (byte)0;
+                    smartCard.header.duressMask = (duress1 == 1) || (duress2 == 1) ? (byte)1 : (byte)0;
             }
                 else
                 {
@@ -320,7 +320,7 @@ namespace EvreRio
                 Marshal.FreeHGlobal(pinPtr);  
             }
 
-            smartCard.header.numOfTemplate = (byte)0; 
+            smartCard.header.numOfTemplate = 0; 
             smartCard.header.numOfFaceTemplate = 1;  /* always face count 1 */
 
             Array.Clear(smartCard.credentials.templateData, 0, 552);
@@ -526,13 +526,13 @@ namespace EvreRio
                 byte[] bytes = Encoding.UTF8.GetBytes(userID.ToString());
                 Array.Clear(optAuth.userID, 0, 32);
                 Array.Copy(bytes, optAuth.userID, bytes.Length);
-                if (level == (byte)1)
+                if (level == 1)
                 {
-                    optAuth.level = (byte)1;
+                    optAuth.level = 1;
                 }
                 else
                 {
-                    optAuth.level = (byte)0;
+                    optAuth.level = 0;
                 }
                 Marshal.StructureToPtr(optAuth, addr, false);
                 addr += size;

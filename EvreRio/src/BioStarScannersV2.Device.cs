@@ -201,7 +201,7 @@ namespace EvreRio
             if (API.BS2_GetAllAccessGroup(sdkContext, deviceID, out groupsPtr, out numGroups) != (int)BS2ErrorCode.BS_SDK_SUCCESS)
             {
                 API.BS2_ReleaseObject(groupsPtr);
-                return ErrorMessage((long)-1, "BS2_GetAllAccessGroup error");
+                return ErrorMessage(-1, "BS2_GetAllAccessGroup error");
             }
             if(numGroups > 0)
             {
@@ -288,7 +288,7 @@ namespace EvreRio
                         {
                             string dayinfo = "";
                             string temp = "";
-                            for (byte k = 0; k < (int)current_ts.scheduleUnion.weekly.schedule[j].numPeriods; k++) //cada periodo de tempo
+                            for (byte k = 0; k < current_ts.scheduleUnion.weekly.schedule[j].numPeriods; k++) //cada periodo de tempo
                             {
                                 int startTime = 60 * current_ts.scheduleUnion.weekly.schedule[j].periods[k].startTime;
                                 uint endTime = 60u * current_ts.scheduleUnion.weekly.schedule[j].periods[k].endTime;
@@ -506,7 +506,7 @@ namespace EvreRio
             }
 
             if (sRetValue != "")
-                return ErrorMessage((long)0, sRetValue + " Device '" + m_DeviceHandle[idx].ToString() + "," + m_DeviceID[idx].ToString() + "," + m_NumOfDevice.ToString() + "'!");
+                return ErrorMessage(0, sRetValue + " Device '" + m_DeviceHandle[idx].ToString() + "," + m_DeviceID[idx].ToString() + "," + m_NumOfDevice.ToString() + "'!");
 
             try
             {

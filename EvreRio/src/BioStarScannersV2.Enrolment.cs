@@ -77,7 +77,7 @@ namespace EvreRio
                 try
                 {
                     byte[] source = Encoding.UTF8.GetBytes(userID.ToString());
-                    Array.Copy((Array)source, 0, (Array)newBlobs[0].user.userID, 0, source.Length);
+                    Array.Copy(source, 0, newBlobs[0].user.userID, 0, source.Length);
                 }
                 catch (Exception e)
                 {
@@ -85,15 +85,15 @@ namespace EvreRio
                 }
                 try
                 {
-                    newBlobs[0].user.version = (byte)0;
-                    newBlobs[0].user.formatVersion = (byte)0;
-                    newBlobs[0].user.flag = (byte)1;
+                    newBlobs[0].user.version = 0;
+                    newBlobs[0].user.formatVersion = 0;
+                    newBlobs[0].user.flag = 1;
                     newBlobs[0].user.numCards = (byte)numCards; // Number of cards
                     BioStarScannersV2.logMe(Convert.ToUInt32(deviceslist), numCards.ToString());
                     newBlobs[0].user.numFingers = (byte)fingerprints;
                     newBlobs[0].user.numFaces = (byte)countfaces;
                     newBlobs[0].user.authGroupID = authMode;
-                    newBlobs[0].user.faceChecksum = (uint)0;
+                    newBlobs[0].user.faceChecksum = 0;
                 }
                 catch (Exception e)
                 {
@@ -106,7 +106,7 @@ namespace EvreRio
                 BS2UserSecurityLevelEnum userSecurityLevel;
                 try
                 {
-                    if (cardType.Equals((byte)0))
+                    if (cardType.Equals(0))
                     {
                         Enum.TryParse<BS2FingerAuthModeEnum>("NONE", out parsedEnum);
                         Enum.TryParse<BS2CardAuthModeEnum>("CARD_BIOMETRIC", out parsedEnum2);    //user cant use pin method
@@ -114,7 +114,7 @@ namespace EvreRio
                     else
                     {
                         Enum.TryParse<BS2FingerAuthModeEnum>("BIOMETRIC_ONLY", out parsedEnum);
-                        if (cardType.Equals((byte)2))
+                        if (cardType.Equals(2))
                         {
                             Enum.TryParse<BS2CardAuthModeEnum>("CARD_PIN", out parsedEnum2);
                         }
@@ -296,7 +296,7 @@ namespace EvreRio
                 if (userNameSupported && userName.Length > 0 && newUser)
                 {
                     byte[] source = Encoding.UTF8.GetBytes(userName);
-                    Array.Copy((Array)source, 0, (Array)newBlobs[0].name, 0, source.Length);
+                    Array.Copy(source, 0, newBlobs[0].name, 0, source.Length);
                 }
 
                 if (pinSupported && userPwd.Length > 0 && newUser)
@@ -486,7 +486,7 @@ namespace EvreRio
                     try
                     {
                         int countFacesCompatible = 0;
-                        for (int i = 0; i < (long)countfaces; i++)
+                        for (int i = 0; i < countfaces; i++)
                         {
                             byte numOfTemplate = 0;
                             foreach (string token in fc[i, 0].Split(','))
@@ -522,7 +522,7 @@ namespace EvreRio
                         newBlobs[0].settingEx.idAuthMode = 0xff;//BS2 AUTH_MODE_MASK
 
                         int facesWritten = 0;
-                        for (int i = 0; i < (long)countfaces; i++)
+                        for (int i = 0; i < countfaces; i++)
                         {
                             BioStarScannersV2.logMe(uiDevice, "HEADER: ||" + fc[i, 0] + "||");
                             byte numberOfTemplate = 0;
@@ -556,7 +556,7 @@ namespace EvreRio
                             faceEx[0].flag = flag;
                             faceEx[0].imageLen = imageLength;
                             faceEx[0].imageData = new byte[40960];
-                            Buffer.BlockCopy(imageData, 0, faceEx[0].imageData, 0, (int)imageData.Length);
+                            Buffer.BlockCopy(imageData, 0, faceEx[0].imageData, 0, imageData.Length);
                             for (int e = imageData.Length; e < 40960; e++) { //complete with 0
                                 faceEx[0].imageData[e] = 0;
                             }
@@ -587,7 +587,7 @@ namespace EvreRio
 
                             BioStarScannersV2.logMe(uiDevice, "Copying template data into tempalteEx0.");
                             BS2TemplateEx templateEx0 = Util.AllocateStructure<BS2TemplateEx>();   // initialized to all 0s, not color face
-                            templateEx0.isIR = (byte)0; // 0 means color
+                            templateEx0.isIR = 0; // 0 means color
                             templateEx0.reserved = new byte[3];
                             byte[] templateColor = new byte[552];
                             Buffer.BlockCopy(templateData1, 0, templateColor, 0, 552);
@@ -597,7 +597,7 @@ namespace EvreRio
                             if (numberOfTemplate == 2)
                             {
                                 BioStarScannersV2.logMe(uiDevice, "Copying template data into tempalteEx1.");
-                                templateEx1.isIR = (byte)1; // 1 means IR
+                                templateEx1.isIR = 1; // 1 means IR
                                 templateEx1.reserved = new byte[3];
                                 byte[] templateIR = new byte[552];
                                 Buffer.BlockCopy(templateData1, 552, templateIR, 0, 552);
@@ -636,7 +636,7 @@ namespace EvreRio
                     try
                     {
                         int countFacesCompatible = 0;
-                        for (int i = 0; i < (long)countfaces; i++)
+                        for (int i = 0; i < countfaces; i++)
                         {
                             byte numOfTemplate = 0;
                             foreach (string token in fc[i, 0].Split(','))
@@ -677,7 +677,7 @@ namespace EvreRio
                         newBlobs[0].setting.fingerAuthMode = (byte)output;
 
                         int facesWritten = 0;
-                        for (int i = 0; i < (long)countfaces; i++)
+                        for (int i = 0; i < countfaces; i++)
                         {
                             BioStarScannersV2.logMe(uiDevice, "HEADER: ||" + fc[i, 0] + "||");
                             byte numberOfTemplate = 0;
@@ -731,7 +731,7 @@ namespace EvreRio
                 else if (newUser)   // an existing user keeps the faces buffered before
                 {
                     newBlobs[0].user.numFaces = 0;
-                    newBlobs[0].faceObjs = (IntPtr)IntPtr.Zero;
+                    newBlobs[0].faceObjs = IntPtr.Zero;
                 }
 
                 try {

@@ -44,7 +44,7 @@ using System.Text;
 					foreach (BS2DuressCardList card in ptrList)
 					{
 						Marshal.StructureToPtr(card, ptr, false);
-						ptr = (IntPtr)(ptr + dataSize);
+						ptr = ptr + dataSize;
 					}
 					logMe(deviceID, "BS2_SetDuressCardList - start - count of list: " + (uint)(duressCardlist.Count));
 					err = (BS2ErrorCode)API.BS2_SetDuressCardList(sdkContext, deviceID, cardListPtr, (uint)(duressCardlist.Count));
@@ -104,7 +104,7 @@ using System.Text;
 					Array.Clear(id, 0, 32);
 					Array.Copy(two32, 0, id, 0, two32.Length);
 					Marshal.Copy(id, 0, _IntPtr, 32);
-					_IntPtr = (IntPtr)(_IntPtr + 32);
+					_IntPtr = _IntPtr + 32;
 				}
 				BS2UserFaceExBlob[] userBlobBufferr = new BS2UserFaceExBlob[BS2MAX_USERS_256];
 				int re = API.BS2_GetUserInfosFaceEx(sdkContext, deviceID, userIDPtrMAX, BS2MAX_USERS_256, userBlobBufferr);
@@ -221,7 +221,7 @@ using System.Text;
 							Array.Clear(id, 0, 32);
 							Array.Copy(two32, 0, id, 0, two32.Length);
 							Marshal.Copy(id, 0, _IntPtr, 32);
-							_IntPtr = (IntPtr)(_IntPtr + 32);
+							_IntPtr = _IntPtr + 32;
 						}
 						BS2UserFaceExBlob[] userBlobBufferr = new BS2UserFaceExBlob[BS2MAX_USERS_256];
 						BS2ErrorCode err = (BS2ErrorCode)API.BS2_GetUserInfosFaceEx(sdkContext, deviceID, userIDPtrMAX, BS2MAX_USERS_256, userBlobBufferr);
@@ -514,7 +514,7 @@ using System.Text;
 				{
 										'\0'
 				});
-				_IntPtr = (IntPtr)(_IntPtr + 32);
+				_IntPtr = _IntPtr + 32;
 				id = Convert.ToInt64(s2) / 10L;
 				if (!userIds.Contains(id.ToString()))
 				{
@@ -556,7 +556,7 @@ using System.Text;
 				{
 										'\0'
 				});
-				_IntPtr = (IntPtr)(_IntPtr + 32);
+				_IntPtr = _IntPtr + 32;
 				id = Convert.ToInt64(s2);
 				userIds.Add(id.ToString());
 			}
@@ -592,7 +592,7 @@ using System.Text;
 										'\0'
 				});
 				idLi.Add(r2);
-				_IntPtr = (IntPtr)(_IntPtr + 32);
+				_IntPtr = _IntPtr + 32;
 			}
 
 			uint no = (uint)idLi.Count;
@@ -616,7 +616,7 @@ using System.Text;
 					}
 					Array.Copy(two32, one32, two32.Length);
 					Marshal.Copy(one32, 0, _IntPtr2, 32);
-					_IntPtr2 = (IntPtr)(_IntPtr2 + 32);
+					_IntPtr2 = _IntPtr2 + 32;
 				}
 				BS2UserFaceExBlob[] userPageBuffer = new BS2UserFaceExBlob[USER_PAGE_SIZE];
 
@@ -640,7 +640,7 @@ using System.Text;
 					}
 					if (userPageBuffer[j].user.numFingers > 0)
 					{
-						finger_i = finger_i + (int)userPageBuffer[j].user.numFingers;
+						finger_i = finger_i + userPageBuffer[j].user.numFingers;
 						API.BS2_ReleaseObject(userPageBuffer[j].fingerObjs);
 						userPageBuffer[j].fingerObjs = IntPtr.Zero;
 					}

@@ -71,7 +71,7 @@ namespace EvreRio {
                 return ErrorMessage(0, "Can't allocate sdk context.");
             }
 
-            ret = (int)API.BS2_Initialize(sdkContext);
+            ret = API.BS2_Initialize(sdkContext);
             if ((BS2ErrorCode)ret != BS2ErrorCode.BS_SDK_SUCCESS) {
                 API.BS2_ReleaseContext(sdkContext);
                 sdkContext = IntPtr.Zero;
@@ -90,7 +90,7 @@ namespace EvreRio {
         public String SearchDevice_InLAN() {
             int ret;
 
-            ret = (int)API.BS2_SearchDevices(sdkContext);
+            ret = API.BS2_SearchDevices(sdkContext);
             if ((BS2ErrorCode)ret != BS2ErrorCode.BS_SDK_SUCCESS) {
                 return ErrorMessage(ret, "Got error on BS2_SearchDevices.");
             }
@@ -292,10 +292,10 @@ namespace EvreRio {
                 if (vIndex == HANDLE_INVALID) { return ErrorMessage((int)deviceID, "logDeviceContent Device_GetIndex: Can't connect to [" + deviceID.ToString() + "]"); }
 
                 if (when == "before") {
-                    logMeZendenia((uint)deviceID, "");
+                    logMeZendenia(deviceID, "");
                 }
                 string rezd = logDevice_GetAll_AccessGroups(vIndex) + " " + logDevice_GetAll_AccessLevels(vIndex) + " " + logDevice_GetAll_TimeSchedules(vIndex);
-                logMeZendenia((uint)deviceID, rezd);
+                logMeZendenia(deviceID, rezd);
                 rez = rezd;
 
             } catch (Exception ex) { return ErrorMessage((int)deviceID, "logDeviceContent Exception:" + ex.Message); }
@@ -386,10 +386,10 @@ namespace EvreRio {
             try {
                 int vIndex = -1;
                 int vIndexStatus = -1;
-                string vs1 = Device_ConnectIfNecessary((uint)deviceID, out vIndexStatus);
+                string vs1 = Device_ConnectIfNecessary(deviceID, out vIndexStatus);
                 if (vs1 != "") { return ErrorMessage((int)deviceID, "Collect_All_TS::" + vs1); }
 
-                vIndex = Device_GetIndex((uint)deviceID);
+                vIndex = Device_GetIndex(deviceID);
                 if (vIndex == -1) { return ErrorMessage((int)deviceID, "Device_GetIndex: Can't connect to [" + deviceID.ToString() + "]"); }
 
                 toScreen = Device_GetAll_TimeSchedules(vIndex);
@@ -409,7 +409,7 @@ namespace EvreRio {
                     int id = 0; int.TryParse(id_, out id);
                     int namet = 0; int.TryParse(nameTest, out namet);
                     if (namet != 0 && id != 0) {
-                        AddTSInList((uint)deviceID, id, namet);
+                        AddTSInList(deviceID, id, namet);
                     }
                 }
             }
@@ -423,10 +423,10 @@ namespace EvreRio {
             try {
                 int vIndex = -1;
                 int vIndexStatus = -1;
-                string vs1 = Device_ConnectIfNecessary((uint)deviceID, out vIndexStatus);
+                string vs1 = Device_ConnectIfNecessary(deviceID, out vIndexStatus);
                 if (vs1 != "") { return ErrorMessage((int)deviceID, "Collect_All_AG::" + vs1); }
 
-                vIndex = Device_GetIndex((uint)deviceID);
+                vIndex = Device_GetIndex(deviceID);
                 if (vIndex == -1) { return ErrorMessage((int)deviceID, "Device_GetIndex: Can't connect to [" + deviceID.ToString() + "]"); }
 
                 toScreen = Device_GetAll_AccessGroups(vIndex);
@@ -445,7 +445,7 @@ namespace EvreRio {
                     string name = toScreenGroupVal[1].Split('#')[0];
                     int id = 0; int.TryParse(id_, out id);
                     if (id != 0 && name != "") {
-                        AddAGInList((uint)deviceID, name, id);
+                        AddAGInList(deviceID, name, id);
                     }
                 }
             }
