@@ -66,7 +66,7 @@ namespace ElbeTra
         private static Int32[] m_DevicePort;
         private static Int32[] m_DeviceHandle;
         private static Int32 m_NumOfLog = 0;
-        private static Int32 udpHandle = -1;
+        private static Int32 udpHandle = HANDLE_INVALID;
         private static BEConfigData m_ConfigBEPlus;
         private static BEConfigDataBLN m_ConfigBLN;
         private static BSIPConfig m_ConfigBST;
@@ -171,8 +171,7 @@ namespace ElbeTra
 
         public string SearchDevice_ByIP2(string ip, int port, UInt32 p_deviceID, bool setFocus)
         {
-            Int32
-            handle = -1;
+            Int32 handle = HANDLE_INVALID;
             if (p_deviceID != 0)
             {
                 Int32 si = Device_GetIndex(p_deviceID);

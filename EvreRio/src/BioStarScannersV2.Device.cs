@@ -22,12 +22,12 @@ namespace EvreRio
         public string Device_Disconnect(uint deviceID)
         {
             int index = Device_GetIndex(deviceID);
-            if (index >= 0 && m_DeviceHandle[index] != -1)
+            if (index >= 0 && m_DeviceHandle[index] != HANDLE_INVALID)
             {
                 int result = API.BS2_DisconnectDevice(sdkContext, deviceID);
                 if (result != (int)BS2ErrorCode.BS_SDK_SUCCESS)
                     return ErrorMessage(result, "Can't disconnect from [" + deviceID.ToString() + " :: " + m_DeviceID[index].ToString() + "]");
-                m_DeviceHandle[index] = -1;
+                m_DeviceHandle[index] = HANDLE_INVALID;
                 return "";
             }
             return ErrorMessage(index, "Device_GetIndex: Can't find connected device [" + deviceID.ToString() + "]!");
@@ -37,12 +37,12 @@ namespace EvreRio
         public string Device_Disconnect_EasyConnect(uint deviceID)
         {
             int index = Device_GetIndex(deviceID);
-            if (index >= 0 && m_DeviceHandle[index] != -1)
+            if (index >= 0 && m_DeviceHandle[index] != HANDLE_INVALID)
             {
                 int result = API.BS2_DisconnectDevice(sdkContext, deviceID);
                 if (result != (int)BS2ErrorCode.BS_SDK_SUCCESS)
                     return ErrorMessage(result, "Can't disconnect from [" + deviceID.ToString() + " :: " + m_DeviceID[index].ToString() + "]");
-                m_DeviceHandle[index] = -1;
+                m_DeviceHandle[index] = HANDLE_INVALID;
                 devicesInfo.Remove(deviceID);
                 userBlobBufferByDeviceId.Remove(deviceID);
                 userBlobCountByDeviceId.Remove(deviceID);
@@ -415,7 +415,7 @@ namespace EvreRio
         public int Device_IsConnected(uint deviceID)
         {
             int index = Device_GetIndex(deviceID);
-            if (index >= 0 && m_DeviceHandle[index] != -1)
+            if (index >= 0 && m_DeviceHandle[index] != HANDLE_INVALID)
             {
                 return index;
             }
