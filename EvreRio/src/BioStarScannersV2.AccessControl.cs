@@ -94,7 +94,7 @@ namespace EvreRio
                 List<CSP_BS2Schedule> TimeScheduleList = new List<CSP_BS2Schedule>();
                 CSP_BS2Schedule ts = Util.AllocateStructure<CSP_BS2Schedule>(); ;
                 ts.id = id;
-                Char[] chtsName = new Char[144];
+                Char[] chtsName = new Char[BS2Environment.BS2_MAX_NAME_LEN];
                 for (int x = 0; x < tsName.Length; x++)
                 {
                     if (x < (BS2Environment.BS2_MAX_NAME_LEN - 1))
@@ -363,7 +363,7 @@ namespace EvreRio
             {
                 level.id = (uint)((idxTS * 1000) + g_id);
 
-                Char[] chlvlName = new Char[144];
+                Char[] chlvlName = new Char[BS2Environment.BS2_MAX_NAME_LEN];
                 for (int x = 0; x < alName.Length; x++)
                 {
                     if (x < (BS2Environment.BS2_MAX_NAME_LEN - 1))
@@ -729,7 +729,7 @@ namespace EvreRio
             Hashtable hUsersToClear = usersToClearByDeviceId.ContainsKey(deviceID) ?
                 usersToClearByDeviceId[deviceID] : 
                 new Hashtable();
-            IntPtr uidPtr = Marshal.AllocHGlobal(32 * 10 * hUsersToClear.Count);
+            IntPtr uidPtr = Marshal.AllocHGlobal(BS2Environment.BS2_USER_ID_SIZE * 10 * hUsersToClear.Count);
             try
             {
                 Int32 idxDevice = -1;
@@ -749,12 +749,12 @@ namespace EvreRio
                     {
                         t++;
                         UInt32 uIDX = uid * 10 + i;
-                        Byte[] b2wrUID = new Byte[32];
+                        Byte[] b2wrUID = new Byte[BS2Environment.BS2_USER_ID_SIZE];
                         Byte[] b2wrUID1 = Encoding.UTF8.GetBytes(uIDX.ToString());
-                        System.Array.Clear(b2wrUID, 0, 32);
+                        System.Array.Clear(b2wrUID, 0, BS2Environment.BS2_USER_ID_SIZE);
                         System.Array.Copy(b2wrUID1, 0, b2wrUID, 0, b2wrUID1.Length);
-                        Marshal.Copy(b2wrUID, 0, IDWrPTR, 32);
-                        IDWrPTR = IDWrPTR + 32;
+                        Marshal.Copy(b2wrUID, 0, IDWrPTR, BS2Environment.BS2_USER_ID_SIZE);
+                        IDWrPTR = IDWrPTR + BS2Environment.BS2_USER_ID_SIZE;
                     }
                 }
                 if (t > 0)

@@ -221,14 +221,14 @@ namespace EvreRio
             smartCard.header.issueCount = 0;
             UInt64 cardID = 0;
             string sCardId = userID;
-            if (sCardId.Length > 32){
-                return ErrorMessage(0, "Card id should less than " + 32 + " chars.");
+            if (sCardId.Length > BS2Environment.BS2_CARD_DATA_SIZE){
+                return ErrorMessage(0, "Card id should less than " + BS2Environment.BS2_CARD_DATA_SIZE + " chars.");
             }
             if (!UInt64.TryParse(sCardId, out cardID) || cardID == 0) { return ErrorMessage(0, "Invalid card ID."); } 
             byte[] cardIDBytes = BitConverter.GetBytes(cardID);
             if (!BitConverter.IsLittleEndian) { Array.Reverse(cardIDBytes); }
-            Array.Clear(smartCard.cardID, 0, 32);
-            for (int i = 0; i < cardIDBytes.Length; i++) { smartCard.cardID[32 - i - 1] = cardIDBytes[i]; }
+            Array.Clear(smartCard.cardID, 0, BS2Environment.BS2_CARD_DATA_SIZE);
+            for (int i = 0; i < cardIDBytes.Length; i++) { smartCard.cardID[BS2Environment.BS2_CARD_DATA_SIZE - i - 1] = cardIDBytes[i]; }
 
 			if (smartCard.header.cardType == 3)
             {
@@ -346,14 +346,14 @@ namespace EvreRio
             smartCard.header.issueCount = 0;
             UInt64 cardID = 0;
             string sCardId = userID;
-            if (sCardId.Length > 32){
-                return ErrorMessage(0, "Card id should less than " + 32 + " chars.");
+            if (sCardId.Length > BS2Environment.BS2_CARD_DATA_SIZE){
+                return ErrorMessage(0, "Card id should less than " + BS2Environment.BS2_CARD_DATA_SIZE + " chars.");
             }
             if (!UInt64.TryParse(sCardId, out cardID) || cardID == 0) { return ErrorMessage(0, "Invalid card ID."); } 
             byte[] cardIDBytes = BitConverter.GetBytes(cardID);
             if (!BitConverter.IsLittleEndian) { Array.Reverse(cardIDBytes); }
-            Array.Clear(smartCard.cardID, 0, 32);
-            for (int i = 0; i < cardIDBytes.Length; i++) { smartCard.cardID[32 - i - 1] = cardIDBytes[i]; }
+            Array.Clear(smartCard.cardID, 0, BS2Environment.BS2_CARD_DATA_SIZE);
+            for (int i = 0; i < cardIDBytes.Length; i++) { smartCard.cardID[BS2Environment.BS2_CARD_DATA_SIZE - i - 1] = cardIDBytes[i]; }
 
 			if (smartCard.header.cardType == 3)
             {
@@ -524,7 +524,7 @@ namespace EvreRio
                 IntPtr ptr = Marshal.AllocHGlobal(size * authUsersList.Count);
                 IntPtr addr = ptr;
                 byte[] bytes = Encoding.UTF8.GetBytes(userID.ToString());
-                Array.Clear(optAuth.userID, 0, 32);
+                Array.Clear(optAuth.userID, 0, BS2Environment.BS2_USER_ID_SIZE);
                 Array.Copy(bytes, optAuth.userID, bytes.Length);
                 if (level == 1)
                 {
@@ -578,8 +578,8 @@ namespace EvreRio
             {
                 return "SetAuthOperation error: numOperators reached maximum value (" + (10).ToString() + ") for device";
             }
-            byte[] userIDBytesFull = new byte[32];
-            Array.Clear(userIDBytesFull, 0, 32);
+            byte[] userIDBytesFull = new byte[BS2Environment.BS2_USER_ID_SIZE];
+            Array.Clear(userIDBytesFull, 0, BS2Environment.BS2_USER_ID_SIZE);
             for (int i = 0; i < userIDBytes.Length; i++) { userIDBytesFull[i] = userIDBytes[i]; }
 
             for (int i = 0; i < index; i++)
@@ -592,7 +592,7 @@ namespace EvreRio
 
             config.numOperators = (byte)(index + 1);
             BS2AuthOperatorLevel admin = Util.AllocateStructure<BS2AuthOperatorLevel>();
-            Array.Clear(admin.userID, 0, 32);
+            Array.Clear(admin.userID, 0, BS2Environment.BS2_USER_ID_SIZE);
             Array.Copy(userIDBytes, 0, admin.userID, 0, userIDBytes.Length);
             admin.level = level;
             config.operators[index] = admin;
@@ -622,8 +622,8 @@ namespace EvreRio
             {
                 return "SetAuthOperation Ext error: numOperators reached maximum value (" + (10).ToString() + ") for device";
             }
-            byte[] userIDBytesFull = new byte[32];
-            Array.Clear(userIDBytesFull, 0, 32);
+            byte[] userIDBytesFull = new byte[BS2Environment.BS2_USER_ID_SIZE];
+            Array.Clear(userIDBytesFull, 0, BS2Environment.BS2_USER_ID_SIZE);
             for (int i = 0; i < userIDBytes.Length; i++) { userIDBytesFull[i] = userIDBytes[i]; }
 
             for (int i = 0; i < index; i++)
@@ -636,7 +636,7 @@ namespace EvreRio
 
             config.numOperators = (byte)(index + 1);
             BS2AuthOperatorLevel admin = Util.AllocateStructure<BS2AuthOperatorLevel>();
-            Array.Clear(admin.userID, 0, 32);
+            Array.Clear(admin.userID, 0, BS2Environment.BS2_USER_ID_SIZE);
             Array.Copy(userIDBytes, 0, admin.userID, 0, userIDBytes.Length);
             admin.level = level;
             config.operators[index] = admin;
@@ -685,7 +685,7 @@ namespace EvreRio
             BS2AuthOperatorLevel admin1 = Util.AllocateStructure<BS2AuthOperatorLevel>();
 
             byte[] userIDBytes = Encoding.UTF8.GetBytes("");
-            Array.Clear(admin1.userID, 0, 32);
+            Array.Clear(admin1.userID, 0, BS2Environment.BS2_USER_ID_SIZE);
             Array.Copy(userIDBytes, 0, admin1.userID, 0, userIDBytes.Length);
             admin1.level = 0;
             for (int i = 0; i < 10; i++) { config.operators[i] = admin1; }
@@ -710,7 +710,7 @@ namespace EvreRio
 
             BS2AuthOperatorLevel admin1 = Util.AllocateStructure<BS2AuthOperatorLevel>();
             byte[] userIDBytes = Encoding.UTF8.GetBytes("");
-            Array.Clear(admin1.userID, 0, 32);
+            Array.Clear(admin1.userID, 0, BS2Environment.BS2_USER_ID_SIZE);
             Array.Copy(userIDBytes, 0, admin1.userID, 0, userIDBytes.Length);
             admin1.level = 0;
             for (int i = 0; i < 10; i++) { config.operators[i] = admin1; }

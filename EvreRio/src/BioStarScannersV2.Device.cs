@@ -133,7 +133,7 @@ namespace EvreRio
                                     templatesCount += allUsers[j].user.numFingers + allUsers[j].user.numFaces;
                                 }
                                 remain -= numPage;
-                                userPtr += (int)(numPage * 32);
+                                userPtr += (int)(numPage * BS2Environment.BS2_USER_ID_SIZE);
                             }
                             else
                             {
@@ -550,7 +550,7 @@ namespace EvreRio
 
                 byte[] r = new byte[8];
                 for (int i = 0; i < 8; i++)
-                    r[i] = cardData.cardID[32 - i - 1];
+                    r[i] = cardData.cardID[BS2Environment.BS2_CARD_DATA_SIZE - i - 1];
                 if (!BitConverter.IsLittleEndian)
                     Array.Reverse(r);
                 UInt64 cardId = BitConverter.ToUInt64(r, 0);

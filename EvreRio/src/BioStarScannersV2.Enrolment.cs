@@ -68,11 +68,11 @@ namespace EvreRio
                     userID = userID / 10 * 10;
                 }
                 // NOTE : Initialize user
-                for (int z = 0; z < 32; z++)
+                for (int z = 0; z < BS2Environment.BS2_USER_ID_SIZE; z++)
                     newBlobs[0].user.userID[z] = 0;
-                for (int z = 0; z < 192; z++)
+                for (int z = 0; z < BS2Environment.BS2_USER_NAME_LEN; z++)
                     newBlobs[0].name[z] = 0;
-                for (int z = 0; z < 32; z++)
+                for (int z = 0; z < BS2Environment.BS2_PIN_HASH_SIZE; z++)
                     newBlobs[0].pin[z] = 0;
                 try
                 {
@@ -303,7 +303,7 @@ namespace EvreRio
                 {
                     try
                     {
-                        IntPtr pin = Marshal.AllocHGlobal(32);
+                        IntPtr pin = Marshal.AllocHGlobal(BS2Environment.BS2_PIN_HASH_SIZE);
                         IntPtr pPlain = Marshal.StringToHGlobalAnsi(userPwd);
                         result = (BS2ErrorCode)API.BS2_MakePinCode(sdkContext, pPlain, pin);
                         if (result != BS2ErrorCode.BS_SDK_SUCCESS)
@@ -312,7 +312,7 @@ namespace EvreRio
                             Marshal.FreeHGlobal(pPlain);
                             return BioStarScannersV2.ErrorMessage((int)result, "Couldn't convert password to pin code.");
                         }
-                        Marshal.Copy(pin, newBlobs[0].pin, 0, 32);
+                        Marshal.Copy(pin, newBlobs[0].pin, 0, BS2Environment.BS2_PIN_HASH_SIZE);
                         Marshal.FreeHGlobal(pin);
                         Marshal.FreeHGlobal(pPlain);
                     }
@@ -356,12 +356,12 @@ namespace EvreRio
                             byte type = Convert.ToByte(1);
                             Marshal.WriteByte(ptrSource, type);
                             ptrSource += 1;
-                            byte size = Convert.ToByte(32);
+                            byte size = Convert.ToByte(BS2Environment.BS2_CARD_DATA_SIZE);
                             Marshal.WriteByte(ptrSource, size);
                             ptrSource += 1;
                             byte[] card = BioStarScannersV2.createCard(cardID, cardCustom);
-                            Marshal.Copy(card, 0, ptrSource, 32);
-                            ptrSource += 32;
+                            Marshal.Copy(card, 0, ptrSource, BS2Environment.BS2_CARD_DATA_SIZE);
+                            ptrSource += BS2Environment.BS2_CARD_DATA_SIZE;
                             if (isDURESSv1)
                                 ret += addToDuressCardList(uiDevice, card);
                         }
@@ -370,12 +370,12 @@ namespace EvreRio
                             byte type = Convert.ToByte(1);
                             Marshal.WriteByte(ptrSource, type);
                             ptrSource += 1;
-                            byte size = Convert.ToByte(32);
+                            byte size = Convert.ToByte(BS2Environment.BS2_CARD_DATA_SIZE);
                             Marshal.WriteByte(ptrSource, size);
                             ptrSource += 1;
                             byte[] card = BioStarScannersV2.createCard(extraCards, "0");
-                            Marshal.Copy(card, 0, ptrSource, 32);
-                            ptrSource += 32;
+                            Marshal.Copy(card, 0, ptrSource, BS2Environment.BS2_CARD_DATA_SIZE);
+                            ptrSource += BS2Environment.BS2_CARD_DATA_SIZE;
                         }
                         if (cardQR != "")
                         {

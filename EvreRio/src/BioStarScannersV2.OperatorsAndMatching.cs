@@ -129,7 +129,7 @@ namespace EvreRio
                 BS2TimedAntiPassbackZone zone = Util.AllocateStructure<BS2TimedAntiPassbackZone>();
                 zone.zoneID = zoneId;
                 byte[] rawName1 = System.Text.Encoding.UTF8.GetBytes("Zone" + zoneId.ToString());
-                Array.Clear(zone.name, 0, 144);
+                Array.Clear(zone.name, 0, BS2Environment.BS2_MAX_NAME_LEN);
                 Array.Copy(rawName1, zone.name, rawName1.Length);
                 zone.type = 0x00000000;
                 zone.disabled = 0x00000000;
@@ -356,7 +356,7 @@ namespace EvreRio
                     BS2AuthGroup authGroup = Util.AllocateStructure<BS2AuthGroup>();
                     authGroup.id = Convert.ToUInt32(GroupInfo[0]);
                     byte[] rawName1 = System.Text.Encoding.UTF8.GetBytes(GroupInfo[1]);
-                    Array.Clear(authGroup.name, 0, 144);
+                    Array.Clear(authGroup.name, 0, BS2Environment.BS2_MAX_NAME_LEN);
                     Array.Copy(rawName1, authGroup.name, rawName1.Length);
                     authGroupList.Add(authGroup);
                 }
@@ -415,7 +415,7 @@ namespace EvreRio
                     BS2AuthGroup authGroup = Util.AllocateStructure<BS2AuthGroup>();
                     authGroup.id = Convert.ToUInt32(GroupInfo[0]);
                     byte[] rawName1 = System.Text.Encoding.UTF8.GetBytes(GroupInfo[1]);
-                    Array.Clear(authGroup.name, 0, 144);
+                    Array.Clear(authGroup.name, 0, BS2Environment.BS2_MAX_NAME_LEN);
                     Array.Copy(rawName1, authGroup.name, rawName1.Length);
                     authGroupList.Add(authGroup);
                 }
@@ -444,23 +444,23 @@ namespace EvreRio
             byte[] bytes = System.Convert.FromBase64String(imageData);
 
             // copy ImgBuf to unmanaged space
-            IntPtr pyr = Marshal.AllocHGlobal(bytes.Length);
-            Marshal.Copy(bytes, 0, pyr, bytes.Length);
+            IntPtr imagePtr = Marshal.AllocHGlobal(bytes.Length);
+            Marshal.Copy(bytes, 0, imagePtr, bytes.Length);
 
             BS2TemplateEx templateex;
             UInt32 iOutResultBufferSize;
 
             IntPtr ptnewFaceImageBuffer = Marshal.AllocHGlobal(40960);
-            BS2ErrorCode errorCode = (BS2ErrorCode)API.BS2_GetNormalizedImageFaceEx(sdkContext, deviceID, pyr, Convert.ToUInt32(bytes.Length), ptnewFaceImageBuffer, out iOutResultBufferSize);
+            BS2ErrorCode errorCode = (BS2ErrorCode)API.BS2_GetNormalizedImageFaceEx(sdkContext, deviceID, imagePtr, Convert.ToUInt32(bytes.Length), ptnewFaceImageBuffer, out iOutResultBufferSize);
             if (errorCode != BS2ErrorCode.BS_SDK_SUCCESS)
             {
-                Marshal.FreeHGlobal(pyr);
+                Marshal.FreeHGlobal(imagePtr);
                 Marshal.FreeHGlobal(ptnewFaceImageBuffer);
                 return ErrorMessage((int)errorCode, "ImageToFaceTemplate API.BS2_GetNormalizedImageFaceEx " + deviceID.ToString());
             }
 
             errorCode = (BS2ErrorCode)API.BS2_ExtractTemplateFaceEx(sdkContext, deviceID, ptnewFaceImageBuffer, iOutResultBufferSize, 0, out templateex);
-            Marshal.FreeHGlobal(pyr);
+            Marshal.FreeHGlobal(imagePtr);
             Marshal.FreeHGlobal(ptnewFaceImageBuffer);
             if (errorCode != BS2ErrorCode.BS_SDK_SUCCESS)
             {
@@ -475,14 +475,14 @@ namespace EvreRio
             byte[] bytes = System.Convert.FromBase64String(imageData);
 
             // copy ImgBuf to unmanaged space
-            IntPtr pyr = Marshal.AllocHGlobal(bytes.Length);
-            Marshal.Copy(bytes, 0, pyr, bytes.Length);
+            IntPtr imagePtr = Marshal.AllocHGlobal(bytes.Length);
+            Marshal.Copy(bytes, 0, imagePtr, bytes.Length);
 
             // allocate and get normalized image buffer
             IntPtr ptnewFaceImageBuffer = Marshal.AllocHGlobal(40960);
             UInt32 iOutResultBufferSize;
-            BS2ErrorCode errorCode = (BS2ErrorCode)API.BS2_GetNormalizedImageFaceEx(sdkContext, deviceID, pyr, Convert.ToUInt32(bytes.Length), ptnewFaceImageBuffer, out iOutResultBufferSize);
-            Marshal.FreeHGlobal(pyr);
+            BS2ErrorCode errorCode = (BS2ErrorCode)API.BS2_GetNormalizedImageFaceEx(sdkContext, deviceID, imagePtr, Convert.ToUInt32(bytes.Length), ptnewFaceImageBuffer, out iOutResultBufferSize);
+            Marshal.FreeHGlobal(imagePtr);
             if (errorCode != BS2ErrorCode.BS_SDK_SUCCESS)
             {
                 Marshal.FreeHGlobal(ptnewFaceImageBuffer);

@@ -22,7 +22,7 @@ using System.Text;
 					return ErrorMessage((int)deviceID, "DuressCardlists can't exceeds the allowable limit[" + 1000 + "]");
 				}
 				BS2DuressCardList newDuressCardlist = Util.AllocateStructure<BS2DuressCardList>();
-				Array.Copy(cardData, newDuressCardlist.cardID, 32);
+				Array.Copy(cardData, newDuressCardlist.cardID, BS2Environment.BS2_CARD_DATA_SIZE);
 				newDuressCardlist.issueCount = 0;
 				bool isDuplicated = false;
 				foreach (BS2DuressCardList eachDuressCardlist in duressCardlist)
@@ -87,7 +87,7 @@ using System.Text;
 		public string getCards(uint deviceID)
 		{
 			string tmp = "";
-			System.Collections.Generic.IDictionary<string, string> c2n = new Dictionary<string, string>();
+			System.Collections.Generic.IDictionary<string, string> usersByCard = new Dictionary<string, string>();
 			int cardsize = Marshal.SizeOf(typeof(BS2CSNCard));
 			Type handleCardType = typeof(BS2CSNCard);
 			string usersIDs = DeviceGetUserIdsAsTheyAre(deviceID);
@@ -95,42 +95,42 @@ using System.Text;
 			{
 				string[] userIDS = usersIDs.Split(',');
 				uint BS2MAX_USERS_256 = (uint)userIDS.Count();
-				IntPtr userIDPtrMAX = Marshal.AllocHGlobal(32 * Convert.ToInt32(BS2MAX_USERS_256));
+				IntPtr userIDPtrMAX = Marshal.AllocHGlobal(BS2Environment.BS2_USER_ID_SIZE * Convert.ToInt32(BS2MAX_USERS_256));
 				IntPtr _IntPtr = userIDPtrMAX;
 				foreach (string userID in userIDS)
 				{
-					byte[] id = new byte[32];
-					byte[] two32 = System.Text.Encoding.UTF8.GetBytes(userID);
-					Array.Clear(id, 0, 32);
-					Array.Copy(two32, 0, id, 0, two32.Length);
-					Marshal.Copy(id, 0, _IntPtr, 32);
-					_IntPtr = _IntPtr + 32;
+					byte[] id = new byte[BS2Environment.BS2_USER_ID_SIZE];
+					byte[] userIDBytes = System.Text.Encoding.UTF8.GetBytes(userID);
+					Array.Clear(id, 0, BS2Environment.BS2_USER_ID_SIZE);
+					Array.Copy(userIDBytes, 0, id, 0, userIDBytes.Length);
+					Marshal.Copy(id, 0, _IntPtr, BS2Environment.BS2_USER_ID_SIZE);
+					_IntPtr = _IntPtr + BS2Environment.BS2_USER_ID_SIZE;
 				}
-				BS2UserFaceExBlob[] userBlobBufferr = new BS2UserFaceExBlob[BS2MAX_USERS_256];
-				int re = API.BS2_GetUserInfosFaceEx(sdkContext, deviceID, userIDPtrMAX, BS2MAX_USERS_256, userBlobBufferr);
+				BS2UserFaceExBlob[] deviceUserBlobs = new BS2UserFaceExBlob[BS2MAX_USERS_256];
+				int re = API.BS2_GetUserInfosFaceEx(sdkContext, deviceID, userIDPtrMAX, BS2MAX_USERS_256, deviceUserBlobs);
 				Marshal.FreeHGlobal(userIDPtrMAX);
 
 				if (re == 1)
 				{
 					for (int i = 0; i < BS2MAX_USERS_256; i++)
 					{
-						IntPtr _ip = userBlobBufferr[i].cardObjs;
-						if (userBlobBufferr[i].user.numCards > 0)
+						IntPtr _ip = deviceUserBlobs[i].cardObjs;
+						if (deviceUserBlobs[i].user.numCards > 0)
 						{
-							for (byte s = 0; s < userBlobBufferr[i].user.numCards; s++)
+							for (byte s = 0; s < deviceUserBlobs[i].user.numCards; s++)
 							{
 								string card = ByteArrayToString(((BS2CSNCard)Marshal.PtrToStructure(_ip, handleCardType)).data);
-								if (c2n.ContainsKey(card))
+								if (usersByCard.ContainsKey(card))
 								{
-									c2n[card] = c2n[card] + ", " + System.Text.Encoding.ASCII.GetString(userBlobBufferr[i].user.userID).TrimEnd('\0');
+									usersByCard[card] = usersByCard[card] + ", " + System.Text.Encoding.ASCII.GetString(deviceUserBlobs[i].user.userID).TrimEnd('\0');
 								}else
 								{
-									c2n.Add(card, System.Text.Encoding.ASCII.GetString(userBlobBufferr[i].user.userID).TrimEnd('\0'));
+									usersByCard.Add(card, System.Text.Encoding.ASCII.GetString(deviceUserBlobs[i].user.userID).TrimEnd('\0'));
 								}
 								_ip = _ip + cardsize;
 							}
 						}
-						ReleaseUserObjects(userBlobBufferr[i]);
+						ReleaseUserObjects(deviceUserBlobs[i]);
 					}
 				}else
 				{
@@ -140,10 +140,10 @@ using System.Text;
 			{
 				return ErrorMessage(999, "DeviceGetUserIdsAsTheyAre() :" + usersIDs);
 			}
-			if (c2n.Count > 0)
+			if (usersByCard.Count > 0)
 			{
 				tmp += "<br>";
-				foreach (var entry in c2n)
+				foreach (var entry in usersByCard)
 				{
 					tmp += entry.Key + " => " + entry.Value + "<br>";
 				}
@@ -186,8 +186,8 @@ using System.Text;
 				if (resInt == BS2ErrorCode.BS_SDK_ERROR_DUPLICATE_CARD)
 				{
 					//BS_SDK_ERROR_DUPLICATE_CARD
-					System.Collections.Generic.IDictionary<string, string> c2n = new Dictionary<string, string>();
-					System.Collections.Generic.IDictionary<string, string> c2s = new Dictionary<string, string>();
+					System.Collections.Generic.IDictionary<string, string> usersByCard = new Dictionary<string, string>();
+					System.Collections.Generic.IDictionary<string, string> deviceUsersByCard = new Dictionary<string, string>();
 					int cardsize = Marshal.SizeOf(typeof(BS2CSNCard));
 					Type handleCardType = typeof(BS2CSNCard);
 					for (int i = 0; i < index; i++)
@@ -197,12 +197,12 @@ using System.Text;
 						for (int j = 0; j < userBlobBuffer[i].user.numCards; j++)
 						{
 							string card = ByteArrayToString(((BS2CSNCard)Marshal.PtrToStructure(_ip, handleCardType)).data);
-							if (c2n.ContainsKey(card))
+							if (usersByCard.ContainsKey(card))
 							{
-								c2n[card] = c2n[card] + ", " + currentUser;
+								usersByCard[card] = usersByCard[card] + ", " + currentUser;
 							}else
 							{
-								c2n.Add(card, currentUser);
+								usersByCard.Add(card, currentUser);
 							}
 							_ip = _ip + cardsize;
 						}
@@ -212,50 +212,50 @@ using System.Text;
 					{
 						string[] userIDS = usersIDs.Split(',');
 						uint BS2MAX_USERS_256 = (uint)userIDS.Count();
-						IntPtr userIDPtrMAX = Marshal.AllocHGlobal(32 * Convert.ToInt32(BS2MAX_USERS_256));
+						IntPtr userIDPtrMAX = Marshal.AllocHGlobal(BS2Environment.BS2_USER_ID_SIZE * Convert.ToInt32(BS2MAX_USERS_256));
 						IntPtr _IntPtr = userIDPtrMAX;
 						foreach (string userID in userIDS)
 						{
-							byte[] id = new byte[32];
-							byte[] two32 = System.Text.Encoding.UTF8.GetBytes(userID);
-							Array.Clear(id, 0, 32);
-							Array.Copy(two32, 0, id, 0, two32.Length);
-							Marshal.Copy(id, 0, _IntPtr, 32);
-							_IntPtr = _IntPtr + 32;
+							byte[] id = new byte[BS2Environment.BS2_USER_ID_SIZE];
+							byte[] userIDBytes = System.Text.Encoding.UTF8.GetBytes(userID);
+							Array.Clear(id, 0, BS2Environment.BS2_USER_ID_SIZE);
+							Array.Copy(userIDBytes, 0, id, 0, userIDBytes.Length);
+							Marshal.Copy(id, 0, _IntPtr, BS2Environment.BS2_USER_ID_SIZE);
+							_IntPtr = _IntPtr + BS2Environment.BS2_USER_ID_SIZE;
 						}
-						BS2UserFaceExBlob[] userBlobBufferr = new BS2UserFaceExBlob[BS2MAX_USERS_256];
-						BS2ErrorCode err = (BS2ErrorCode)API.BS2_GetUserInfosFaceEx(sdkContext, deviceID, userIDPtrMAX, BS2MAX_USERS_256, userBlobBufferr);
+						BS2UserFaceExBlob[] deviceUserBlobs = new BS2UserFaceExBlob[BS2MAX_USERS_256];
+						BS2ErrorCode err = (BS2ErrorCode)API.BS2_GetUserInfosFaceEx(sdkContext, deviceID, userIDPtrMAX, BS2MAX_USERS_256, deviceUserBlobs);
 						Marshal.FreeHGlobal(userIDPtrMAX);
 						if (err == BS2ErrorCode.BS_SDK_SUCCESS)
 						{
 							for (int i = 0; i < BS2MAX_USERS_256; i++)
 							{
-								IntPtr _ip = userBlobBufferr[i].cardObjs;
-								if (userBlobBufferr[i].user.numCards > 0)
+								IntPtr _ip = deviceUserBlobs[i].cardObjs;
+								if (deviceUserBlobs[i].user.numCards > 0)
 								{
-									for (byte j = 0; j < userBlobBufferr[i].user.numCards; j++)
+									for (byte j = 0; j < deviceUserBlobs[i].user.numCards; j++)
 									{
 										string card = ByteArrayToString(((BS2CSNCard)Marshal.PtrToStructure(_ip, handleCardType)).data);
-										if (c2s.ContainsKey(card))
+										if (deviceUsersByCard.ContainsKey(card))
 										{
-											c2s[card] = c2s[card] + ", " + System.Text.Encoding.ASCII.GetString(userBlobBufferr[i].user.userID).TrimEnd('\0');
+											deviceUsersByCard[card] = deviceUsersByCard[card] + ", " + System.Text.Encoding.ASCII.GetString(deviceUserBlobs[i].user.userID).TrimEnd('\0');
 										}else
 										{
-											c2s.Add(card, System.Text.Encoding.ASCII.GetString(userBlobBufferr[i].user.userID).TrimEnd('\0'));
+											deviceUsersByCard.Add(card, System.Text.Encoding.ASCII.GetString(deviceUserBlobs[i].user.userID).TrimEnd('\0'));
 										}
 										_ip = _ip + cardsize;
 									}
 								}
-								ReleaseUserObjects(userBlobBufferr[i]);
+								ReleaseUserObjects(deviceUserBlobs[i]);
 							}
 						}
 					}
-					if (c2n.Count > 0 && c2s.Count > 0)
+					if (usersByCard.Count > 0 && deviceUsersByCard.Count > 0)
 					{
-						foreach (var entry in c2n)
+						foreach (var entry in usersByCard)
 						{
 							string other;
-							if (c2s.TryGetValue(entry.Key, out other))
+							if (deviceUsersByCard.TryGetValue(entry.Key, out other))
 							{
 								CSNSyncMessage += " Can not sync user " + entry.Value + " because his card is currently assigned to user " + other + ", please One-Sync user " + other + " first";
 							}
@@ -332,8 +332,8 @@ using System.Text;
 					foreach (uint no in operatorsBufferNOT)
 					{
 						byte[] tmpOper = System.Text.Encoding.UTF8.GetBytes(Convert.ToString(no));
-						byte[] noOp = new byte[32];
-						Array.Clear(noOp, 0, 32);
+						byte[] noOp = new byte[BS2Environment.BS2_USER_ID_SIZE];
+						Array.Clear(noOp, 0, BS2Environment.BS2_USER_ID_SIZE);
 						for (int iChar = 0; iChar < tmpOper.Length; iChar++)
 						{
 							noOp[iChar] = tmpOper[iChar];
@@ -348,7 +348,7 @@ using System.Text;
 								}
 								BS2AuthOperatorLevel zero = Util.AllocateStructure<BS2AuthOperatorLevel>();
 								tmpOper = System.Text.Encoding.UTF8.GetBytes("");
-								Array.Clear(zero.userID, 0, 32);
+								Array.Clear(zero.userID, 0, BS2Environment.BS2_USER_ID_SIZE);
 								Array.Copy(tmpOper, 0, zero.userID, 0, tmpOper.Length);
 								zero.level = 0;
 								authConfig.operators[numOperators - 1] = zero;
@@ -384,8 +384,8 @@ using System.Text;
 					foreach (uint no in operatorsBufferNOT)
 					{
 						byte[] tmpOper = System.Text.Encoding.UTF8.GetBytes(Convert.ToString(no));
-						byte[] noOp = new byte[32];
-						Array.Clear(noOp, 0, 32);
+						byte[] noOp = new byte[BS2Environment.BS2_USER_ID_SIZE];
+						Array.Clear(noOp, 0, BS2Environment.BS2_USER_ID_SIZE);
 						for (int iChar = 0; iChar < tmpOper.Length; iChar++)
 						{
 							noOp[iChar] = tmpOper[iChar];
@@ -400,7 +400,7 @@ using System.Text;
 								}
 								BS2AuthOperatorLevel zero = Util.AllocateStructure<BS2AuthOperatorLevel>();
 								tmpOper = System.Text.Encoding.UTF8.GetBytes("");
-								Array.Clear(zero.userID, 0, 32);
+								Array.Clear(zero.userID, 0, BS2Environment.BS2_USER_ID_SIZE);
 								Array.Copy(tmpOper, 0, zero.userID, 0, tmpOper.Length);
 								zero.level = 0;
 								authConfig.operators[numOperators - 1] = zero;
@@ -510,11 +510,11 @@ using System.Text;
 			IntPtr _IntPtr = hGlobalUserID;
 			for (uint i = 0U; i < deviceUserIDCount; i += 1U)
 			{
-				string s2 = Marshal.PtrToStringAnsi(_IntPtr, 32).TrimEnd(new char[]
+				string s2 = Marshal.PtrToStringAnsi(_IntPtr, BS2Environment.BS2_USER_ID_SIZE).TrimEnd(new char[]
 				{
 										'\0'
 				});
-				_IntPtr = _IntPtr + 32;
+				_IntPtr = _IntPtr + BS2Environment.BS2_USER_ID_SIZE;
 				id = Convert.ToInt64(s2) / 10L;
 				if (!userIds.Contains(id.ToString()))
 				{
@@ -552,11 +552,11 @@ using System.Text;
 			IntPtr _IntPtr = hGlobalUserID;
 			for (uint i = 0U; i < deviceUserIDCount; i += 1U)
 			{
-				string s2 = Marshal.PtrToStringAnsi(_IntPtr, 32).TrimEnd(new char[]
+				string s2 = Marshal.PtrToStringAnsi(_IntPtr, BS2Environment.BS2_USER_ID_SIZE).TrimEnd(new char[]
 				{
 										'\0'
 				});
-				_IntPtr = _IntPtr + 32;
+				_IntPtr = _IntPtr + BS2Environment.BS2_USER_ID_SIZE;
 				id = Convert.ToInt64(s2);
 				userIds.Add(id.ToString());
 			}
@@ -587,12 +587,12 @@ using System.Text;
 			List<string> idLi = new List<string>();
 			for (uint i2 = 0U; i2 < deviceUserIDCount; i2 += 1U)
 			{
-				string r2 = Marshal.PtrToStringAnsi(_IntPtr, 32).TrimEnd(new char[]
+				string r2 = Marshal.PtrToStringAnsi(_IntPtr, BS2Environment.BS2_USER_ID_SIZE).TrimEnd(new char[]
 				{
 										'\0'
 				});
 				idLi.Add(r2);
-				_IntPtr = _IntPtr + 32;
+				_IntPtr = _IntPtr + BS2Environment.BS2_USER_ID_SIZE;
 			}
 
 			uint no = (uint)idLi.Count;
@@ -608,15 +608,15 @@ using System.Text;
 				IntPtr _IntPtr2 = userIDPtrMAX;
 				for (uint i2 = 0U; i2 < end; i2 += 1U)
 				{
-					byte[] one32 = new byte[32];
-					byte[] two32 = System.Text.Encoding.ASCII.GetBytes(idLi[(int)(start + i2)]);
-					for (int k = two32.Length; k < 32; k++)
+					byte[] userIDBytesFull = new byte[BS2Environment.BS2_USER_ID_SIZE];
+					byte[] userIDBytes = System.Text.Encoding.ASCII.GetBytes(idLi[(int)(start + i2)]);
+					for (int k = userIDBytes.Length; k < BS2Environment.BS2_USER_ID_SIZE; k++)
 					{
-						one32[k] = 0;
+						userIDBytesFull[k] = 0;
 					}
-					Array.Copy(two32, one32, two32.Length);
-					Marshal.Copy(one32, 0, _IntPtr2, 32);
-					_IntPtr2 = _IntPtr2 + 32;
+					Array.Copy(userIDBytes, userIDBytesFull, userIDBytes.Length);
+					Marshal.Copy(userIDBytesFull, 0, _IntPtr2, BS2Environment.BS2_USER_ID_SIZE);
+					_IntPtr2 = _IntPtr2 + BS2Environment.BS2_USER_ID_SIZE;
 				}
 				BS2UserFaceExBlob[] userPageBuffer = new BS2UserFaceExBlob[USER_PAGE_SIZE];
 

@@ -286,17 +286,16 @@ namespace EvreRio {
             String rez = "";
             try {
                 int vIdxStatus;
-                string vs1 = Device_ConnectIfNecessary(deviceID, out vIdxStatus);
-                if (vs1 != "") { return "logDeviceContent::" + vs1; }
+                string connError = Device_ConnectIfNecessary(deviceID, out vIdxStatus);
+                if (connError != "") { return "logDeviceContent::" + connError; }
                 int vIndex = Device_GetIndex(deviceID);
                 if (vIndex == HANDLE_INVALID) { return ErrorMessage((int)deviceID, "logDeviceContent Device_GetIndex: Can't connect to [" + deviceID.ToString() + "]"); }
 
                 if (when == "before") {
                     logMeZendenia(deviceID, "");
                 }
-                string rezd = logDevice_GetAll_AccessGroups(vIndex) + " " + logDevice_GetAll_AccessLevels(vIndex) + " " + logDevice_GetAll_TimeSchedules(vIndex);
-                logMeZendenia(deviceID, rezd);
-                rez = rezd;
+                rez = logDevice_GetAll_AccessGroups(vIndex) + " " + logDevice_GetAll_AccessLevels(vIndex) + " " + logDevice_GetAll_TimeSchedules(vIndex);
+                logMeZendenia(deviceID, rez);
 
             } catch (Exception ex) { return ErrorMessage((int)deviceID, "logDeviceContent Exception:" + ex.Message); }
             return rez;
@@ -386,8 +385,8 @@ namespace EvreRio {
             try {
                 int vIndex = -1;
                 int vIndexStatus = -1;
-                string vs1 = Device_ConnectIfNecessary(deviceID, out vIndexStatus);
-                if (vs1 != "") { return ErrorMessage((int)deviceID, "Collect_All_TS::" + vs1); }
+                string connError = Device_ConnectIfNecessary(deviceID, out vIndexStatus);
+                if (connError != "") { return ErrorMessage((int)deviceID, "Collect_All_TS::" + connError); }
 
                 vIndex = Device_GetIndex(deviceID);
                 if (vIndex == -1) { return ErrorMessage((int)deviceID, "Device_GetIndex: Can't connect to [" + deviceID.ToString() + "]"); }
@@ -423,8 +422,8 @@ namespace EvreRio {
             try {
                 int vIndex = -1;
                 int vIndexStatus = -1;
-                string vs1 = Device_ConnectIfNecessary(deviceID, out vIndexStatus);
-                if (vs1 != "") { return ErrorMessage((int)deviceID, "Collect_All_AG::" + vs1); }
+                string connError = Device_ConnectIfNecessary(deviceID, out vIndexStatus);
+                if (connError != "") { return ErrorMessage((int)deviceID, "Collect_All_AG::" + connError); }
 
                 vIndex = Device_GetIndex(deviceID);
                 if (vIndex == -1) { return ErrorMessage((int)deviceID, "Device_GetIndex: Can't connect to [" + deviceID.ToString() + "]"); }
