@@ -228,23 +228,23 @@ namespace ElbeTra
             }
 
             UInt32
-            maxIDx = 0;
+            useIndexIfFound = 0;
             bool
-                newDevice = false;
+                found = false;
             if (m_NumOfDevice > 0)
             {
                 for (UInt32 i = 0; i < m_NumOfDevice; i++)
                     if ((Int32)m_DeviceID[i] == deviceID)
                     {
-                        maxIDx = i;
-                        newDevice = true;
+                        useIndexIfFound = i;
+                        found = true;
                         if (m_DevicePort[i] == 0) m_DevicePort[i] = port;
                         m_DeviceHandle[i] = handle;
                     }
             }
-            if (!newDevice)
+            if (!found)
             {
-                maxIDx = (UInt32)m_NumOfDevice;
+                useIndexIfFound = (UInt32)m_NumOfDevice;
                 m_DeviceType[m_NumOfDevice] = deviceType;
                 m_DeviceAddr[m_NumOfDevice] = this.GetUINTFromIP(ip);
                 m_DevicePort[m_NumOfDevice] = port;
@@ -255,14 +255,14 @@ namespace ElbeTra
 
             if (setFocus)
             {
-                SetDevice_Focus(maxIDx);
+                SetDevice_Focus(useIndexIfFound);
                 return "";
             }
             else
             {
                 try { BS_CloseSocket(handle); }
                 catch (Exception) { }
-                m_DeviceHandle[maxIDx] = HANDLE_INVALID;
+                m_DeviceHandle[useIndexIfFound] = HANDLE_INVALID;
 
                 return CollectDevices();
             }
@@ -370,13 +370,13 @@ namespace ElbeTra
                     string tsName = arrTS2[0];
                     string tsDetails = arrTS2[1];
                     string[] arrTS3 = tsDetails.Split(new char[] { '#' });
-                    string dedevID = arrTS3[0];
-                    int dedevIDX = 0;
-                    Int32.TryParse(dedevID, out dedevIDX);
+                    string scheduleID = arrTS3[0];
+                    int ts_id = 0;
+                    Int32.TryParse(scheduleID, out ts_id);
                     int tsIDX = 0;
                     Int32.TryParse(tsName, out tsIDX);
-                    if (tsIDX != 0 && dedevIDX != 0)
-                        AddTSInList(deviceID, dedevIDX, tsIDX);
+                    if (tsIDX != 0 && ts_id != 0)
+                        AddTSInList(deviceID, ts_id, tsIDX);
                 }
             }
 

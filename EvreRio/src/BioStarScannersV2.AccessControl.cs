@@ -179,9 +179,9 @@ namespace EvreRio
                 ,exitButton
                 ,exitButtonSwitch
                 ,autoLockTimeout);
-            int intasset = 0;
-            Int32.TryParse(asset, out intasset);
-            if(intasset == 0)
+            int doorID = 0;
+            Int32.TryParse(asset, out doorID);
+            if(doorID == 0)
                 return asset;
 
             logMe(deviceID, "--- SCHEDULED LOCK/UNLOCK ZONE START");
@@ -193,7 +193,7 @@ namespace EvreRio
             UInt32 numZone = 0;
 
             IntPtr zoneIDPtr = Marshal.AllocHGlobal(4);
-            Marshal.WriteInt32(zoneIDPtr, intasset);
+            Marshal.WriteInt32(zoneIDPtr, doorID);
             result = (BS2ErrorCode)API.BS2_GetScheduledLockUnlockZone(sdkContext, deviceID, zoneIDPtr, 1, out zonesPtr, out numZone);
             Marshal.FreeHGlobal(zoneIDPtr);
             if (result != BS2ErrorCode.BS_SDK_SUCCESS)
@@ -238,7 +238,7 @@ namespace EvreRio
                 {
                     BS2ScheduledLockUnlockZone zoneInDevice = (BS2ScheduledLockUnlockZone)Marshal.PtrToStructure(zonesPtr, typeof(BS2ScheduledLockUnlockZone));
                     
-                    if (zoneInDevice.zoneID != Convert.ToUInt32(intasset))
+                    if (zoneInDevice.zoneID != Convert.ToUInt32(doorID))
                     {
                         logMe(deviceID, "zoneInDevice.zoneID != (UInt32)idDoor");
                         needsToDeleteZone = true;
@@ -289,7 +289,7 @@ namespace EvreRio
                 List<BS2ScheduledLockUnlockZone> lockunlockzonesPtr = new List<BS2ScheduledLockUnlockZone>();
                 BS2ScheduledLockUnlockZone lockunlockzone = Util.AllocateStructure<BS2ScheduledLockUnlockZone>();
 
-                lockunlockzone.zoneID = Convert.ToUInt32(intasset);
+                lockunlockzone.zoneID = Convert.ToUInt32(doorID);
 
                 byte[] bname = Encoding.UTF8.GetBytes(ts_name);
                 System.Array.Clear(lockunlockzone.name, 0, BS2Environment.BS2_MAX_NAME_LEN);
@@ -299,7 +299,7 @@ namespace EvreRio
                 lockunlockzone.lockScheduleID = Convert.ToUInt32(0);
                 lockunlockzone.unlockScheduleID = timeScheduleId;
                 lockunlockzone.numDoors = 1;
-                lockunlockzone.doorIDs[0] = Convert.ToUInt32(intasset);
+                lockunlockzone.doorIDs[0] = Convert.ToUInt32(doorID);
                 lockunlockzone.disabled = 0;
                 lockunlockzone.alarmed = 0;
                 lockunlockzone.bidirectionalLock = 0;
@@ -482,7 +482,7 @@ namespace EvreRio
         {
             int idxTS = 0;
             string res = "";
-            int M_res = 0;
+            int alIDX = 0;
             if (tsName != null)
             {
                 string key4TS = "_" + ts_id.ToString();
@@ -505,8 +505,8 @@ namespace EvreRio
                         , autoLockTimeout
                         , scheduledLockUnlockZone
                     );
-                    Int32.TryParse(res, out M_res);
-                    if (M_res == 0)
+                    Int32.TryParse(res, out alIDX);
+                    if (alIDX == 0)
                         return res;
                     return idxTS.ToString();
                 }
@@ -533,8 +533,8 @@ namespace EvreRio
                     , scheduledLockUnlockZone
                 );
 
-                Int32.TryParse(res, out M_res);
-                if (M_res == 0)
+                Int32.TryParse(res, out alIDX);
+                if (alIDX == 0)
                     return res;
             }
             return idxTS.ToString();
@@ -579,8 +579,8 @@ namespace EvreRio
                 Collect_All_AG(deviceID);
 
             int idxDevice = -1;
-            int M_device = 0;
-            int M_ag = 0;
+            int tsIDX = 0;
+            int agIDX = 0;
             uint deviceIDSlave = 0;
             Hashtable hAG = null;
 
@@ -622,7 +622,7 @@ namespace EvreRio
                 }
 
                 idxDevice = Device_GetIndex(deviceID);
-                string _Res = Device_Add_TS(deviceID, deviceIDSlave, ts_id, g_id, tsName, tsDetails
+                string tsResult = Device_Add_TS(deviceID, deviceIDSlave, ts_id, g_id, tsName, tsDetails
                     , io_serial_number
                     , relayActive
                     , exitButton
@@ -630,28 +630,28 @@ namespace EvreRio
                     , autoLockTimeout
                     , scheduledLockUnlockZone);
 
-                Int32.TryParse(_Res, out M_device);
-                if (M_device == 0)
-                    return _Res;
+                Int32.TryParse(tsResult, out tsIDX);
+                if (tsIDX == 0)
+                    return tsResult;
 
                 string key4Check = g_id.ToString() + "_" + ts_id.ToString();
                 hAG = GetAGList(deviceID);
                 if (hAG.Contains(key4Check))
-                    Int32.TryParse((string)hAG[key4Check], out M_ag);
+                    Int32.TryParse((string)hAG[key4Check], out agIDX);
             }
-            catch (Exception m)
+            catch (Exception ex)
             {
-                return ErrorMessage((int)deviceID,"Exception Device_Add_TS.1:" + m.ToString());
+                return ErrorMessage((int)deviceID,"Exception Device_Add_TS.1:" + ex.ToString());
             }
 
             try
             { 
-                if (M_ag == 0)
+                if (agIDX == 0)
                 {
-                    M_ag = hAG.Count + 2;
+                    agIDX = hAG.Count + 2;
                     List<BS2AccessGroup> AccessGroupList2Send = new List<BS2AccessGroup>();
                     BS2AccessGroup accessGroup = Util.AllocateStructure<BS2AccessGroup>();
-                    accessGroup.id = (UInt32)M_ag;
+                    accessGroup.id = (UInt32)agIDX;
                     groupName = g_id.ToString() + "_" + ts_id.ToString() + "#" + groupName;
 
                     accessGroup.name = new byte[BS2Environment.BS2_MAX_NAME_LEN];
@@ -664,7 +664,7 @@ namespace EvreRio
                     }
 
                     accessGroup.numOflevelUnion.numAccessLevels = 1;
-                    accessGroup.levelUnion.accessLevels[0] = (uint)((M_device * 1000) + g_id);
+                    accessGroup.levelUnion.accessLevels[0] = (uint)((tsIDX * 1000) + g_id);
 
                     
                     
@@ -699,17 +699,17 @@ namespace EvreRio
                             groupName + " TWICE(?) to device '" + m_DeviceHandle[idxDevice].ToString() + "," + m_DeviceID[idxDevice].ToString() + "," + m_NumOfDevice.ToString() + "'!");
                     }
                     
-                    AddAGInList(deviceID, ts_id, g_id, M_ag);
+                    AddAGInList(deviceID, ts_id, g_id, agIDX);
                     
                     Marshal.FreeHGlobal(accessGroupsPtr);
                 }
             }
-            catch (Exception n)
+            catch (Exception ex)
             {
-                return ErrorMessage((int)deviceID, "Exception Device_Add_TS.2:" + n.Message);
+                return ErrorMessage((int)deviceID, "Exception Device_Add_TS.2:" + ex.Message);
             }
 
-            return M_ag.ToString();
+            return agIDX.ToString();
         }
 
         public string User_Clear(uint deviceID, uint user_id)
@@ -733,11 +733,11 @@ namespace EvreRio
             try
             {
                 Int32 idxDevice = -1;
-                string ConnectStr1 = Device_ConnectIfNecessary(deviceID, out idxDevice);
-                if (ConnectStr1 != "")
+                string connError = Device_ConnectIfNecessary(deviceID, out idxDevice);
+                if (connError != "")
                 {
                     Marshal.FreeHGlobal(uidPtr);
-                    return "User_Clear::" + ConnectStr1;
+                    return "User_Clear::" + connError;
                 }
 
                 IntPtr IDWrPTR = uidPtr;
