@@ -740,26 +740,26 @@ namespace EvreRio
                     return "User_Clear::" + connError;
                 }
 
-                IntPtr IDWrPTR = uidPtr;
-                int t = 0;
-                foreach (DictionaryEntry lccu in hUsersToClear)
+                IntPtr uidWritePtr = uidPtr;
+                int numUserIDs = 0;
+                foreach (DictionaryEntry entry in hUsersToClear)
                 {
-                    UInt32 uid = (UInt32)lccu.Value;
+                    UInt32 uid = (UInt32)entry.Value;
                     for (UInt32 i = 0; i < 10; i++)
                     {
-                        t++;
+                        numUserIDs++;
                         UInt32 uIDX = uid * 10 + i;
-                        Byte[] b2wrUID = new Byte[BS2Environment.BS2_USER_ID_SIZE];
-                        Byte[] b2wrUID1 = Encoding.UTF8.GetBytes(uIDX.ToString());
-                        System.Array.Clear(b2wrUID, 0, BS2Environment.BS2_USER_ID_SIZE);
-                        System.Array.Copy(b2wrUID1, 0, b2wrUID, 0, b2wrUID1.Length);
-                        Marshal.Copy(b2wrUID, 0, IDWrPTR, BS2Environment.BS2_USER_ID_SIZE);
-                        IDWrPTR = IDWrPTR + BS2Environment.BS2_USER_ID_SIZE;
+                        Byte[] userIDBytesFull = new Byte[BS2Environment.BS2_USER_ID_SIZE];
+                        Byte[] userIDBytes = Encoding.UTF8.GetBytes(uIDX.ToString());
+                        System.Array.Clear(userIDBytesFull, 0, BS2Environment.BS2_USER_ID_SIZE);
+                        System.Array.Copy(userIDBytes, 0, userIDBytesFull, 0, userIDBytes.Length);
+                        Marshal.Copy(userIDBytesFull, 0, uidWritePtr, BS2Environment.BS2_USER_ID_SIZE);
+                        uidWritePtr = uidWritePtr + BS2Environment.BS2_USER_ID_SIZE;
                     }
                 }
-                if (t > 0)
+                if (numUserIDs > 0)
                 {
-                    int result = API.BS2_RemoveUser(sdkContext, deviceID, uidPtr, (UInt32)t);
+                    int result = API.BS2_RemoveUser(sdkContext, deviceID, uidPtr, (UInt32)numUserIDs);
                     if (result != (int)BS2ErrorCode.BS_SDK_SUCCESS)
                     {
                         Marshal.FreeHGlobal(uidPtr);   // the users stay marked for clearing
